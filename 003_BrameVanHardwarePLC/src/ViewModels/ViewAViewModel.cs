@@ -1,0 +1,20 @@
+using Prism.Mvvm;
+
+namespace BrameVan.Hardware.PLC.ViewModels
+{
+    public class ViewAViewModel : BindableBase
+    {
+        private string _message;
+
+        public string Message
+        {
+            get { return _message; }
+            set { SetProperty(ref _message, value); }
+        }
+
+        public ViewAViewModel()
+        {
+            Message = "View A from your Prism Module";
+        }
+    }
+}

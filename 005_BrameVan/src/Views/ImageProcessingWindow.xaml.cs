@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace BrameVan.Views;
+
+public partial class ImageProcessingWindow : Window
+{
+    public ImageProcessingWindow()
+    {
+        // Loads the window's XAML layout; named elements stay null until this returns.
+        InitializeComponent();
+    }
+}
