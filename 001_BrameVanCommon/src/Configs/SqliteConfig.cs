@@ -50,13 +50,14 @@ namespace BrameVan.Common.Configs
         public string GetConnectionString()
         {
             // ConnectionTimeout becomes the connection string's Default Timeout, which is the
-            // command timeout in seconds. CreateIfNotExists and EnableWalMode are not used when
-            // building this string.
+            // command timeout in seconds. CreateIfNotExists picks the open mode; EnableWalMode is
+            // not used when building this string.
             var builder = new SqliteConnectionStringBuilder
             {
                 DataSource = DbFilePath,     // 文件地址
                 Cache      = SqliteCacheMode.Default,
                 DefaultTimeout = ConnectionTimeout, // 连接串属性名：Default Timeout（命令超时）
+                Mode = CreateIfNotExists ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
             };
             return builder.ToString();
         }

@@ -27,8 +27,9 @@ namespace BrameVan.Common.Logging
                 Directory.CreateDirectory(config.LogPath);
             }
 
-            // 解析最低日志级别，无效值回退到 Information
-            if (!Enum.TryParse<LogEventLevel>(config.MinimumLevel, true, out var minimumLevel))
+            // 解析最低日志级别（Info/Warn 为 Information/Warning 的简写），无效值回退到 Information
+            var levelName = config.MinimumLevel?.ToLowerInvariant() switch { "info" => "Information", "warn" => "Warning", var other => other };
+            if (!Enum.TryParse<LogEventLevel>(levelName, true, out var minimumLevel))
             {
                 minimumLevel = LogEventLevel.Information;
             }
@@ -51,7 +52,7 @@ namespace BrameVan.Common.Logging
                     rollingInterval: rollingInterval,
                     fileSizeLimitBytes: config.FileSizeLimitMB * 1024 * 1024,
                     retainedFileCountLimit: config.RetainedFileCountLimit,
-                    rollOnFileSizeLimit: false);
+                    rollOnFileSizeLimit: true);
 
             // 控制台输出由配置控制
             if (config.EnableConsole)

@@ -1,3 +1,8 @@
+using BrameVan.Common.Database.Implementations;
+using BrameVan.Common.Database.Interfaces;
+using BrameVan.Common.Helpers;
+using BrameVan.Common.Logging.Implementations;
+using BrameVan.Common.Logging.Interfaces;
 using Prism.Ioc;
 using Prism.Modularity;
 
@@ -21,6 +26,11 @@ namespace BrameVan.Common.Module
         /// <param name="containerRegistry">容器注册器</param>
         public void RegisterTypes(IContainerRegistry containerRegistry)
         {
+            // 日志服务（SerilogInitializer.Initialize 须先于首次解析运行）
+            containerRegistry.RegisterSingleton<ILoggerService, SerilogLoggerService>();
+            // SQLite 配置与共享上下文（单连接，全程序一个实例）
+            containerRegistry.RegisterInstance(ConfigLoader.LoadSqliteConfig());
+            containerRegistry.RegisterSingleton<IDbContext, SqliteContext>();
         }
     }
 }

@@ -6,9 +6,11 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using BrameVan.Common.Configs;
+using BrameVan.Common.Database.Helpers;
 using BrameVan.Common.Database.Interfaces;
 using BrameVan.Common.Database.Models;
 using BrameVan.Common.Logging.Interfaces;
+using IDbTransaction = BrameVan.Common.Database.Interfaces.IDbTransaction;
 
 namespace BrameVan.Common.Database.Implementations
 {
@@ -26,6 +28,7 @@ namespace BrameVan.Common.Database.Implementations
         /// callers all run on this one connection.
         /// </summary>
         private SqliteConnection _connection;           // 持久化连接（避免频繁新建）
+        private Microsoft.Data.Sqlite.SqliteTransaction _activeTransaction; // 当前事务（命令自动加入）
         private bool _isDisposed = false;               // Dispose标记（防止重复释放）
 
         // 排序子句白名单：列名（可带表前缀）+ 可选 ASC/DESC，逗号分隔
@@ -145,8 +148,8 @@ namespace BrameVan.Common.Database.Implementations
         #region 事务管理
 
         /// <summary>
-        /// The transaction is created on the shared connection, but commands built by CreateCommand
-        /// are not given it.
+        /// The transaction is created on the shared connection, and commands built by CreateCommand
+        /// join it until it is committed or rolled back.
         /// </summary>
         public (IDbExecuteResult Result, IDbTransaction Transaction) BeginTransaction()
         {
@@ -154,9 +157,8 @@ namespace BrameVan.Common.Database.Implementations
             {
                 var connection = GetValidConnection();
                 // Microsoft.Data.Sqlite requires each command on a connection with an active
-                // transaction to carry that transaction, so commands run through this context
-                // while it is open can fail.
-                var transaction = connection.BeginTransaction();
+                // transaction to carry that transaction; CreateCommand attaches it.
+                var transaction = _activeTransaction = connection.BeginTransaction();
                 var dbTransaction = new SqliteTransaction(transaction, _logger);
                 _logger.Debug("SQLite事务已开始");
                 return (DbExecuteResult.Success("事务开始成功"), dbTransaction);
@@ -423,6 +425,7 @@ namespace BrameVan.Common.Database.Implementations
         {
             try
             {
+                pagination = PaginationHelper.ValidateAndFix(pagination); // 修正非法页码/条数
                 // 排序字段校验（防止SQL注入）
                 if (!IsSafeOrderBy(pagination.OrderBy))
                 {
@@ -486,6 +489,7 @@ namespace BrameVan.Common.Database.Implementations
         {
             try
             {
+                pagination = PaginationHelper.ValidateAndFix(pagination); // 修正非法页码/条数
                 // 排序字段校验（防止SQL注入）
                 if (!IsSafeOrderBy(pagination.OrderBy))
                 {
@@ -541,18 +545,20 @@ namespace BrameVan.Common.Database.Implementations
             var cmd = new SqliteCommand(sql, GetValidConnection());
             // ConnectionTimeout from the config is reused as the per-command timeout, in seconds.
             cmd.CommandTimeout = _config.ConnectionTimeout;
+            // A committed or rolled-back transaction no longer holds its connection.
+            if (_activeTransaction?.Connection == cmd.Connection) cmd.Transaction = _activeTransaction;
 
             // 添加参数
             if (parameters != null && parameters.Count > 0)
             {
-                // Dictionary keys are given without the "@". The prefix is added here, so the SQL
-                // must reference each one as @name.
+                // Dictionary keys may be given with or without the "@"; the prefix is added here
+                // when missing, so the SQL must reference each one as @name.
                 foreach (var (paramName, paramValue) in parameters)
                 {
                     // A null value is sent as DBNull, because a null parameter value is rejected
                     // when the command executes.
                     var dbValue = paramValue ?? DBNull.Value;
-                    cmd.Parameters.AddWithValue($"@{paramName}", dbValue);
+                    cmd.Parameters.AddWithValue(paramName.StartsWith("@") ? paramName : $"@{paramName}", dbValue);
                 }
             }
 

@@ -30,7 +30,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// 开启 SQLite 事务
         /// </summary>
         /// <returns>统一结果对象及事务对象</returns>
-        (IDbExecuteResult result, IDbTransaction? transaction) BeginTransaction();
+        (IDbExecuteResult Result, IDbTransaction? Transaction) BeginTransaction();
         #endregion
 
         #region 增删改操作（返回 IDbExecuteResult，符合数据库接口规范）
@@ -59,7 +59,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句（禁用 SQL 拼接）</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>统一结果对象</returns>
-        (IDbExecuteResult result, T? value) ExecuteScalar<T>(string sql, Dictionary<string, object> parameters = null);
+        (IDbExecuteResult Result, T? Value) ExecuteScalar<T>(string sql, Dictionary<string, object> parameters = null);
 
         /// <summary>
         /// 执行标量查询（如 COUNT、MAX、SUM 等），使用参数化查询
@@ -68,7 +68,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句（禁用 SQL 拼接）</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>异步任务，返回统一结果对象</returns>
-        Task<(IDbExecuteResult result, T? value)> ExecuteScalarAsync<T>(string sql, Dictionary<string, object> parameters = null);
+        Task<(IDbExecuteResult Result, T? Value)> ExecuteScalarAsync<T>(string sql, Dictionary<string, object> parameters = null);
 
         /// <summary>
         /// 执行查询并返回 DataTable
@@ -76,7 +76,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句（禁用 SQL 拼接）</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>统一结果对象</returns>
-        (IDbExecuteResult result, DataTable? table) ExecuteDataTable(string sql, Dictionary<string, object> parameters = null);
+        (IDbExecuteResult Result, DataTable? Data) ExecuteDataTable(string sql, Dictionary<string, object> parameters = null);
 
         /// <summary>
         /// 异步执行查询，返回 DataTable
@@ -84,7 +84,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>异步任务，返回统一结果对象</returns>
-        Task<(IDbExecuteResult result, DataTable? table)> ExecuteDataTableAsync(string sql, Dictionary<string, object> parameters = null);
+        Task<(IDbExecuteResult Result, DataTable? Data)> ExecuteDataTableAsync(string sql, Dictionary<string, object> parameters = null);
 
         /// <summary>
         /// 执行查询并映射为实体列表
@@ -93,7 +93,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句（禁用 SQL 拼接）</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>统一结果对象</returns>
-        (IDbExecuteResult result, List<T>? list) QueryList<T>(string sql, Dictionary<string, object> parameters = null) where T : new();
+        (IDbExecuteResult Result, List<T>? Data) QueryList<T>(string sql, Dictionary<string, object> parameters = null) where T : new();
 
         /// <summary>
         /// 异步执行查询并映射为实体列表
@@ -102,7 +102,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="sql">SQL 语句</param>
         /// <param name="parameters">参数化查询的键值对（可选，推荐使用）</param>
         /// <returns>异步任务，返回统一结果对象</returns>
-        Task<(IDbExecuteResult result, List<T>? list)> QueryListAsync<T>(string sql, Dictionary<string, object> parameters = null) where T : new();
+        Task<(IDbExecuteResult Result, List<T>? Data)> QueryListAsync<T>(string sql, Dictionary<string, object> parameters = null) where T : new();
 
         /// <summary>
         /// 分页查询核心方法（泛型版）
@@ -113,7 +113,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="pagination">统一分页请求参数</param>
         /// <param name="parameters">查询参数（参数化，防SQL注入）</param>
         /// <returns>统一返回格式：IDbExecuteResult + 分页数据实体</returns>
-        (IDbExecuteResult result, PaginationResponse<T>? page) QueryPaged<T>(string sql,
+        (IDbExecuteResult Result, PaginationResponse<T>? Data) QueryPaged<T>(string sql,
                                                                                                      PaginationRequest pagination,
                                                                                                      Dictionary<string, object> parameters = null)
              where T : new();
@@ -127,7 +127,7 @@ namespace BrameVan.Common.Database.Interfaces
         /// <param name="pagination">统一分页请求参数</param>
         /// <param name="parameters">查询参数（参数化，防SQL注入）</param>
         /// <returns>统一返回格式：IDbExecuteResult + 分页数据实体</returns>
-        Task<(IDbExecuteResult result, PaginationResponse<T>? page)> QueryPagedAsync<T>(
+        Task<(IDbExecuteResult Result, PaginationResponse<T>? Data)> QueryPagedAsync<T>(
                 string sql,
                 PaginationRequest pagination,
                 Dictionary<string, object>? parameters = null)

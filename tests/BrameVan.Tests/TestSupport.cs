@@ -1,0 +1,27 @@
+using BrameVan.Common.Configs;
+using BrameVan.Common.Module;
+using Prism.Ioc;
+
+namespace BrameVan.Tests
+{
+    /// <summary>Builds the container the way the program's start does: modules register, then parts resolve.</summary>
+    internal static class TestSupport
+    {
+        public static string TempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "bramevan-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>The common module's registrations, with the database pointed at a fresh temp file.</summary>
+        public static UnityContainerExtension CommonContainer(out string dbPath)
+        {
+            var container = new UnityContainerExtension();
+            new CommonModule().RegisterTypes(container);
+            dbPath = Path.Combine(TempDir(), "test.db");
+            container.RegisterInstance(new SqliteConfig { DbFilePath = dbPath });
+            return container;
+        }
+    }
+}
