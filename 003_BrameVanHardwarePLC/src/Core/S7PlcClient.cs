@@ -78,6 +78,8 @@ namespace BrameVan.Hardware.Plc.Core
                 {
                     IpAddress = _config.IpAddress,
                     Port = _config.Port,
+                    Rack = (byte)_config.Rack,
+                    Slot = (byte)_config.Slot,
                     ConnectTimeOut = _config.ConnectTimeoutMs,
                     ReceiveTimeOut = _config.ReadTimeoutMs
                 };

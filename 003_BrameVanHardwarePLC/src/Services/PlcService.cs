@@ -72,6 +72,7 @@ namespace BrameVan.Hardware.Plc.Services
 
                 if (result)
                 {
+                    IsConnected = true;
                     StatusText = "连接成功 | Connection successful";
                     _logger.Info("PLC 连接成功 | PLC connection successful");
 
@@ -91,22 +92,14 @@ namespace BrameVan.Hardware.Plc.Services
             {
                 StatusText = $"连接异常: {ex.Message} | Connection exception: {ex.Message}";
                 _logger.Error(ex, $"PLC 初始化失败: {ex.Message} | PLC initialization failed: {ex.Message}");
-                MessageBox.Show(
-                    $"PLC初始化失败: {ex.Message}\n\nPLC initialization failed: {ex.Message}",
-                    "错误 | Error",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Error);
+                ShowInitializationError(ex.Message);
                 return false;
             }
             catch (Exception ex)
             {
                 StatusText = $"连接异常: {ex.Message} | Connection exception: {ex.Message}";
                 _logger.Error(ex, $"PLC 初始化异常: {ex.Message} | PLC initialization exception: {ex.Message}");
-                MessageBox.Show(
-                     $"PLC初始化失败: {ex.Message}\n\nPLC initialization failed: {ex.Message}",
-                    "错误 | Error",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Error);
+                ShowInitializationError(ex.Message);
                 return false;
             }
         }
@@ -115,6 +108,16 @@ namespace BrameVan.Hardware.Plc.Services
         /// 开始连接监控
         /// Start connection monitoring
         /// </summary>
+        // 消息框单独成方法：连接成功的路径不加载 WPF | Kept apart so the success path never loads WPF
+        private static void ShowInitializationError(string message)
+        {
+            MessageBox.Show(
+                $"PLC初始化失败: {message}\n\nPLC initialization failed: {message}",
+                "错误 | Error",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+
         private void StartConnectionMonitoring()
         {
 
