@@ -1,5 +1,6 @@
 using BrameVan.Common.Configs;
 using BrameVan.Common.Module;
+using Prism.Events;
 using Prism.Ioc;
 
 namespace BrameVan.Tests
@@ -7,6 +8,14 @@ namespace BrameVan.Tests
     /// <summary>Builds the container the way the program's start does: modules register, then parts resolve.</summary>
     internal static class TestSupport
     {
+        /// <summary>Waits until the condition holds (events from timers and background threads).</summary>
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.UtcNow < deadline) Thread.Sleep(10);
+            return condition();
+        }
+
         public static string TempDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "bramevan-tests", Guid.NewGuid().ToString("N"));
@@ -18,6 +27,7 @@ namespace BrameVan.Tests
         public static UnityContainerExtension CommonContainer(out string dbPath)
         {
             var container = new UnityContainerExtension();
+            container.RegisterSingleton<IEventAggregator, EventAggregator>();
             new CommonModule().RegisterTypes(container);
             dbPath = Path.Combine(TempDir(), "test.db");
             container.RegisterInstance(new SqliteConfig { DbFilePath = dbPath });

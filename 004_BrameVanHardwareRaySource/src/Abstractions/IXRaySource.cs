@@ -88,5 +88,17 @@ namespace BrameVan.Hardware.RaySource.Abstractions
         /// </summary>
         /// <returns>错误检查结果 / Check error result</returns>
         Task<XRayResult> CheckErrorsAsync();
+
+        /// <summary>
+        /// 清除错误（写入错误确认变量）
+        /// Clear errors (writes the error acknowledge variables)
+        /// </summary>
+        Task<XRayResult> ClearErrorsAsync();
+
+        /// <summary>
+        /// 发送预热命令
+        /// Send the warm-up command
+        /// </summary>
+        XRayResult WarmUp();
     }
 }

@@ -107,6 +107,10 @@ namespace BrameVan.Hardware.RaySource.Abstractions
         /// <returns>错误检查结果 / Check error result</returns>
         public abstract Task<XRayResult> CheckErrorsAsync();
 
+        public abstract Task<XRayResult> ClearErrorsAsync();
+
+        public abstract XRayResult WarmUp();
+
         /// <summary>
         /// 释放资源
         /// Release resources

@@ -130,14 +130,8 @@ namespace BrameVan.Hardware.RaySource.Config
         /// <param name="config">配置对象 / Configuration object</param>
         public static void SaveConfigToAppSettings(RaySourceConfig config)
         {
-            // Get application config file path
-            var entryAssembly = System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly();
-            // Location can be an empty string when the assembly is loaded from memory or bundled
-            // into a single file, and then the derived path points nowhere.
-            var assemblyPath = entryAssembly.Location;
-            // Replaces the extension, so "App.exe" becomes "App.config".
-            var configFilePath = Path.ChangeExtension(assemblyPath, ".config");
-
+            // The file ConfigurationManager.AppSettings reads (e.g. App.dll.config), so LoadConfig sees the save.
+            var configFilePath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
             SaveConfig(config, configFilePath);
             // Without this refresh, later reads through ConfigurationManager.AppSettings in this
             // process keep returning the cached values from before the save.

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Prism.Events;
 using BR.AN.PviServices;
 using BrameVan.Hardware.RaySource.Abstractions;
+using BrameVan.Hardware.RaySource.Abstractions.Enums;
 using BrameVan.Hardware.RaySource.Abstractions.Events;
 using BrameVan.Hardware.RaySource.Config;
 
@@ -95,6 +96,7 @@ namespace BrameVan.Hardware.RaySource.Implementations
                     CreateVariables();
                     ActivateVariables();
                     AttachEventHandlers();
+                    _eventAggregator?.GetEvent<VariablesConnectedEvent>().Publish(true);
                 }, _cts.Token);
 
                 _isInitialized = true;
@@ -280,7 +282,8 @@ namespace BrameVan.Hardware.RaySource.Implementations
                 ActualVoltage = _currentActualVoltage,
                 SetCurrent = _currentSetCurrent,
                 ActualCurrent = _currentActualCurrent,
-                IsXRayOn = _isXRayOn
+                IsXRayOn = _isXRayOn,
+                WarmUpStatus = _varWarmUpR?.Value?.ToString()
             };
             return Task.FromResult(XRayResult.Ok(data));
         }
@@ -315,6 +318,47 @@ namespace BrameVan.Hardware.RaySource.Implementations
             catch (Exception ex)
             {
                 return XRayResult.Error("检查错误失败: " + ex.Message);
+            }
+        }
+
+        public override async Task<XRayResult> ClearErrorsAsync()
+        {
+            if (!_isInitialized) return XRayResult.Error("射线源未初始化");
+
+            try
+            {
+                // 写入各错误确认变量 | Acknowledge each error group on the PLC
+                await Task.Run(() =>
+                {
+                    foreach (var quit in new[] { _sysErrS, _hsgErrS, _tubeErrS, _tubeACErrS })
+                    {
+                        quit.Value = true;
+                        quit.WriteValue();
+                    }
+                }, _cts.Token);
+                return XRayResult.Ok("错误确认已发送");
+            }
+            catch (Exception ex)
+            {
+                return XRayResult.Error("清除错误失败: " + ex.Message);
+            }
+        }
+
+        // ============= 预热 =============
+        public override XRayResult WarmUp()
+        {
+            if (!_isInitialized) return XRayResult.Error("射线源未初始化");
+
+            try
+            {
+                // 只发送命令；预热状态由 PLC_stat.u32_warmup 回报 | The state comes back through PLC_stat.u32_warmup
+                _varWarmUpS.Value = true;
+                _varWarmUpS.WriteValue();
+                return XRayResult.Ok("预热命令已发送");
+            }
+            catch (Exception ex)
+            {
+                return XRayResult.Error("预热失败: " + ex.Message);
             }
         }
 
@@ -440,6 +484,22 @@ namespace BrameVan.Hardware.RaySource.Implementations
                             // real state rather than the commanded one.
                             _isXRayOn = (bool)val;
                             _eventAggregator?.GetEvent<XrayStateChangedEvent>().Publish(_isXRayOn);
+                            _eventAggregator?.GetEvent<RaySourceStatusChangedEvent>().Publish(_isXRayOn ? RaySourceStatus.Opened : RaySourceStatus.Closed);
+                        }
+                    }
+                    catch { }
+                };
+
+            if (_varWarmUpR != null)
+                _varWarmUpR.ValueChanged += (s, e) =>
+                {
+                    try
+                    {
+                        // 非零表示预热进行中 | A non-zero warm-up status means warm-up is running
+                        var val = ((BR.AN.PviServices.Variable)s).Value;
+                        if (val != null && val.ToString() != "0")
+                        {
+                            _eventAggregator?.GetEvent<RaySourceStatusChangedEvent>().Publish(RaySourceStatus.WarmUp);
                         }
                     }
                     catch { }
@@ -463,6 +523,7 @@ namespace BrameVan.Hardware.RaySource.Implementations
                     // stops the loop, leaving the rest of the variables untouched.
                     if (v != null) { v.Active = false; v.Disconnect(); v.Dispose(); }
                 }
+                _eventAggregator?.GetEvent<VariablesConnectedEvent>().Publish(false);
             }
             catch (Exception ex)
             {

@@ -8,7 +8,7 @@ namespace BrameVan.Hardware.RaySource.Services
     /// 射线源服务接口
     /// X-ray source service interface
     /// </summary>
-    public interface IRaySourceService : IDisposable
+    public partial interface IRaySourceService : IDisposable
     {
         /// <summary>
         /// 当前X-ray源
@@ -107,5 +107,12 @@ namespace BrameVan.Hardware.RaySource.Services
         /// </summary>
         /// <returns>操作结果 / Operation result</returns>
         Task<XRayResult> ClearErrorsAsync();
+
+        /// <summary>
+        /// 预热射线源（发送预热命令）
+        /// Warm up the X-ray source (sends the warm-up command)
+        /// </summary>
+        /// <returns>操作结果 / Operation result</returns>
+        XRayResult WarmUp();
     }
 }

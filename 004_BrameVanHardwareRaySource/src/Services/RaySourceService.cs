@@ -22,6 +22,7 @@ namespace BrameVan.Hardware.RaySource.Services
         private readonly IEventAggregator _eventAggregator;
         private readonly ILoggerService _logger;
         private IXRaySource _currentSource;
+        private Timer _statusTimer;                 // 状态轮询定时器 | status polling timer
         private bool _isDisposed = false;
 
         #endregion
@@ -132,6 +133,7 @@ namespace BrameVan.Hardware.RaySource.Services
                 if (result.Success)
                 {
                     IsInitialized = true;
+                    StartStatusMonitoring();
                     Console.WriteLine($"[服务层] 射线源初始化成功: {sourceType}");
                 }
 
@@ -222,6 +224,8 @@ namespace BrameVan.Hardware.RaySource.Services
                 }
 
                 // 直接重置状态，不依赖事件
+                _statusTimer?.Dispose();
+                _statusTimer = null;
                 IsInitialized = false;
                 IsXRayOn = false;
 
@@ -249,12 +253,6 @@ namespace BrameVan.Hardware.RaySource.Services
             if (!IsInitialized || _currentSource == null)
             {
                 return XRayResult.Error("射线源未初始化，无法设置电压");
-            }
-
-            // 检查射线状态
-            if (IsXRayOn)
-            {
-                return XRayResult.Error("射线开启状态下禁止调整电压，请先关闭射线");
             }
 
             // 检查参数范围
@@ -286,12 +284,6 @@ namespace BrameVan.Hardware.RaySource.Services
             if (!IsInitialized || _currentSource == null)
             {
                 return XRayResult.Error("射线源未初始化，无法设置电流");
-            }
-
-            // 检查射线状态 - 从事件缓存获取
-            if (IsXRayOn)
-            {
-                return XRayResult.Error("射线开启状态下禁止调整电流，请先关闭射线");
             }
 
             // 检查参数范围
@@ -381,10 +373,11 @@ namespace BrameVan.Hardware.RaySource.Services
                 return XRayResult.Error("射线源未初始化");
             }
 
-            // 发布错误清除成功事件
+            // 写入错误确认变量后发布清除成功事件
             try
             {
-                // Only publishes a success event; no device call is made here.
+                XRayResult result = await _currentSource.ClearErrorsAsync();
+                if (!result.Success) return result;
                 _eventAggregator.GetEvent<OperationResultEvent>().Publish(new OperationResultData("清除错误", true, null));
                 return XRayResult.Ok("错误已清除");
             }
@@ -397,6 +390,33 @@ namespace BrameVan.Hardware.RaySource.Services
             }
         }
 
+        /// <summary>
+        /// 预热射线源：通过当前射线源写入预热命令
+        /// </summary>
+        public XRayResult WarmUp()
+        {
+            if (!IsInitialized || _currentSource == null)
+            {
+                return XRayResult.Error("射线源未初始化，无法预热");
+            }
+            return _currentSource.WarmUp();
+        }
+
+        /// <summary>
+        /// 按配置的轮询间隔读取系统状态并发布 StatusUpdatedEvent（EnableAutoStatusMonitoring 开启时）
+        /// </summary>
+        private void StartStatusMonitoring()
+        {
+            if (!_config.EnableAutoStatusMonitoring || _statusTimer != null) return;
+            _statusTimer = new Timer(async _ =>
+            {
+                XRayResult status = await ReadSystemStatusAsync();
+                if (status.Success && status.Data is SystemStatusData data)
+                {
+                    _eventAggregator.GetEvent<StatusUpdatedEvent>().Publish(data);
+                }
+            }, null, 0, _config.StatusPollingInterval);
+        }
         #endregion
 
         /// <summary>

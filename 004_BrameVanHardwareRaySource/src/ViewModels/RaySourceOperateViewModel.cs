@@ -303,6 +303,9 @@ namespace BrameVan.Hardware.RaySource.ViewModels
         /// <param name="resultData">操作结果数据</param>
         private void OnOperationResult(OperationResultData resultData)
         {
+            // CanExecute reads IsInitialized, which changes with initialisation and shutdown results.
+            TurnOnCommand.RaiseCanExecuteChanged();
+            TurnOffCommand.RaiseCanExecuteChanged();
             // Only failures are shown; successful results such as emergency shutdown and error
             // clearing pass silently.
             if (resultData != null && !resultData.IsSuccess)

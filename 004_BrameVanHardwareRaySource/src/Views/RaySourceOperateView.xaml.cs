@@ -18,7 +18,7 @@ namespace BrameVan.Hardware.RaySource.Views
     /// Slider宽度转换器
     /// 根据滑块值和容器宽度计算实际绿色条应占的宽度
     /// </summary>
-    public class SliderWidthConverter : IValueConverter
+    public class SliderWidthConverter : IValueConverter, IMultiValueConverter
     {
         /// <summary>
         /// Takes the slider Value and the Slider itself as ConverterParameter, and returns the fill
@@ -49,6 +49,16 @@ namespace BrameVan.Hardware.RaySource.Views
             // Any other value or parameter type also yields an empty bar rather than an exception.
             return 0.0;
         }
+
+        /// <summary>
+        /// Multi-binding form used by the slider template: Value, the Slider, and its ActualWidth
+        /// (bound only so that a resize recomputes the width).
+        /// </summary>
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+            => Convert(values[0], targetType, values[1], culture);
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+            => throw new NotSupportedException();
 
         /// <summary>
         /// The binding is one-way only, so the reverse conversion is never supported.

@@ -16,6 +16,12 @@ namespace BrameVan.Hardware.RaySource.Abstractions.Enums
         /// 打开
         /// Opened
         /// </summary>
-        Opened = 1
+        Opened = 1,
+
+        /// <summary>
+        /// 预热中
+        /// Warming up
+        /// </summary>
+        WarmUp = 2
     }
 }
