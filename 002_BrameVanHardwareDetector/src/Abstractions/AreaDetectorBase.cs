@@ -76,9 +76,9 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> InitializeAsync(CancellationToken cancellationToken = default)
         {
-            // Initialization is accepted only from Uninitialized; a detector already in Error is
-            // refused here too, even though the transition table allows Error to Initializing.
-            if (Status != DetectorStatus.Uninitialized)
+            // Initialization is accepted from Uninitialized and, as the transition table allows,
+            // from Error.
+            if (Status != DetectorStatus.Uninitialized && Status != DetectorStatus.Error)
             {
                 return DetectorResult.Failure("探测器已初始化 | Detector already initialized");
             }
@@ -142,6 +142,12 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 
                 return result;
             }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
+            }
             catch (Exception ex)
             {
                 UpdateStatus(DetectorStatus.Error);
@@ -172,20 +178,23 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 
                 // 停止采集后，状态应该是 Ready（即使采集状态为 false）
                 // 因为探测器已初始化，只是没有在采集
-                if (result.IsSuccess)
-                {
-                    // Going from Acquiring or Ready to Ready works; from Error or Initializing the
-                    // transition table rejects Ready, so the status stays as it was and an error
-                    // event is published.
-                    UpdateStatus(DetectorStatus.Ready);
-                }
-                else
+                if (!result.IsSuccess)
                 {
                     // A failed stop leaves the status unchanged and only publishes the error.
                     PublishError(result);
                 }
+                else if (Status == DetectorStatus.Acquiring)
+                {
+                    // Only an acquiring detector goes back to Ready; a stop during initialisation
+                    // or a correction leaves that operation's status in place.
+                    UpdateStatus(DetectorStatus.Ready);
+                }
                 
                 return result;
+            }
+            catch (OperationCanceledException)
+            {
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
             }
             catch (Exception ex)
             {
@@ -222,6 +231,12 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 }
                 
                 return result;
+            }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
             }
             catch (Exception ex)
             {
@@ -260,18 +275,20 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 var result = await DarkCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
-                if (result.IsSuccess)
-                {
-                    // The correction-completed event is sent only on success; a failure goes out
-                    // as an error event instead, never both.
-                    PublishCorrectionCompleted(CorrectionType.Dark, result);
-                }
-                else
+                // 成功时由具体探测器发布校正完成事件；失败在此发布一次错误
+                // The detector publishes the completion itself; a failure is published here, once.
+                if (!result.IsSuccess)
                 {
                     PublishError(result);
                 }
                 
                 return result;
+            }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
             }
             catch (Exception ex)
             {
@@ -306,18 +323,20 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 var result = await GainCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
-                if (result.IsSuccess)
-                {
-                    // This follows the same order as dark correction: Ready is restored first,
-                    // then exactly one event is published.
-                    PublishCorrectionCompleted(CorrectionType.Gain, result);
-                }
-                else
+                // 成功时由具体探测器发布校正完成事件；失败在此发布一次错误
+                // The detector publishes the completion itself; a failure is published here, once.
+                if (!result.IsSuccess)
                 {
                     PublishError(result);
                 }
                 
                 return result;
+            }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
             }
             catch (Exception ex)
             {
@@ -365,6 +384,12 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 
                 return result;
             }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
+            }
             catch (Exception ex)
             {
                 UpdateStatus(DetectorStatus.Error);
@@ -394,16 +419,20 @@ namespace BrameVan.Hardware.Detector.Abstractions
                 var result = await BadPixelCorrectionInternalAsync(cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
-                if (result.IsSuccess)
-                {
-                    PublishCorrectionCompleted(CorrectionType.BadPixel, result);
-                }
-                else
+                // 成功时由具体探测器发布校正完成事件；失败在此发布一次错误
+                // The detector publishes the completion itself; a failure is published here, once.
+                if (!result.IsSuccess)
                 {
                     PublishError(result);
                 }
                 
                 return result;
+            }
+            catch (OperationCanceledException)
+            {
+                // 取消不是设备故障：回到 Ready | A cancelled call is no device fault: back to Ready
+                UpdateStatus(DetectorStatus.Ready);
+                return DetectorResult.Failure("操作已取消 | Operation cancelled");
             }
             catch (Exception ex)
             {

@@ -311,6 +311,7 @@ namespace BrameVan.Hardware.Detector.Implementations
                     }
 
                     // 启动连续采集
+                    XISLApi.WaitForSingleObject(_hevEndAcq, 0); // 清除残留信号 | drain a stale end-of-acquisition signal
                     var ret = XISLApi.Acquisition_Acquire_Image(
                         _hAcqDesc, 0, 0, 256,
                         _pOffsetBuffer, _pGainBuffer, _pCorrList);
@@ -490,7 +491,11 @@ namespace BrameVan.Hardware.Detector.Implementations
             {
                 try
                 {
-                    // 采集单帧
+                    // 采集单帧：期间置采集标志，帧回调才会发布图像；先清除残留的事件信号
+                    // The acquiring flag lets the frame callback publish; stale signals are drained first.
+                    XISLApi.WaitForSingleObject(_hevEndFrame, 0);
+                    XISLApi.WaitForSingleObject(_hevEndAcq, 0);
+                    lock (_acquisitionLock) _isAcquiring = true;
                     var ret = XISLApi.Acquisition_Acquire_Image(
                         _hAcqDesc, 1, 0, 0,
                         _pOffsetBuffer, _pGainBuffer, _pCorrList);
@@ -512,6 +517,10 @@ namespace BrameVan.Hardware.Detector.Implementations
                 catch (Exception ex)
                 {
                     return DetectorResult.Failure($"单帧采集异常 | Single frame acquisition exception: {ex.Message}", ex);
+                }
+                finally
+                {
+                    lock (_acquisitionLock) _isAcquiring = false;
                 }
             }, cancellationToken);
         }
@@ -546,6 +555,7 @@ namespace BrameVan.Hardware.Detector.Implementations
                     _logger?.Debug($"调用 Acquisition_Acquire_OffsetImage，分辨率：{horPixels}x{verPixels} | Calling Acquisition_Acquire_OffsetImage, resolution: {horPixels}x{verPixels}");
 
                     // 采集暗场
+                    XISLApi.WaitForSingleObject(_hevEndAcq, 0); // 清除残留信号 | drain a stale end-of-acquisition signal
                     ret = XISLApi.Acquisition_Acquire_OffsetImage(
                         _hAcqDesc, _pOffsetBuffer, verPixels, horPixels, (uint)frameCount);
 
@@ -602,9 +612,7 @@ namespace BrameVan.Hardware.Detector.Implementations
                     string errorMsg = $"暗场校正异常 | Dark correction exception: {ex.Message}";
                     _logger?.Error(ex, errorMsg);
                     var errorResult = DetectorResult.Failure(errorMsg, ex);
-                    // Exceptions are both published as errors and returned, whereas the failure
-                    // returns above are only returned.
-                    PublishError(errorResult);
+                    // Returned only: the base class publishes every failed correction once.
                     return errorResult;
                 }
             }, cancellationToken);
@@ -640,6 +648,7 @@ namespace BrameVan.Hardware.Detector.Implementations
                     _logger?.Debug($"调用 Acquisition_Acquire_GainImage，分辨率：{horPixels}x{verPixels} | Calling Acquisition_Acquire_GainImage, resolution: {horPixels}x{verPixels}");
 
                     // 采集增益图像
+                    XISLApi.WaitForSingleObject(_hevEndAcq, 0); // 清除残留信号 | drain a stale end-of-acquisition signal
                     ret = XISLApi.Acquisition_Acquire_GainImage(
                         _hAcqDesc, _pOffsetBuffer, _pGainBuffer, verPixels, horPixels, (uint)frameCount);
 
@@ -705,7 +714,6 @@ namespace BrameVan.Hardware.Detector.Implementations
                     string errorMsg = $"增益校正异常 | Gain correction exception: {ex.Message}";
                     _logger?.Error(ex, errorMsg);
                     var errorResult = DetectorResult.Failure(errorMsg, ex);
-                    PublishError(errorResult);
                     return errorResult;
                 }
             }, cancellationToken);
@@ -759,7 +767,6 @@ namespace BrameVan.Hardware.Detector.Implementations
                 }
 
                 var correctionResult = DetectorResult.Success("自动校正完成 | Auto correction completed");
-                PublishCorrectionCompleted(CorrectionType.Auto, correctionResult);
                 _logger?.Info("自动校正完成 | Auto correction completed");
                 return correctionResult;
             }
@@ -768,7 +775,6 @@ namespace BrameVan.Hardware.Detector.Implementations
                 string errorMsg = $"自动校正异常 | Auto correction exception: {ex.Message}";
                 _logger?.Error(ex, errorMsg);
                 var errorResult = DetectorResult.Failure(errorMsg, ex);
-                PublishError(errorResult);
                 return errorResult;
             }
         }
@@ -802,6 +808,11 @@ namespace BrameVan.Hardware.Detector.Implementations
 
                     try
                     {
+                        // 坏像素由暗场图像检出 | Bad pixels are found in the dark (offset) image
+                        var darkImage = new byte[bufferSize * sizeof(short)];
+                        Marshal.Copy(_pOffsetBuffer, darkImage, 0, darkImage.Length);
+                        Marshal.Copy(darkImage, 0, pBadPixelList, darkImage.Length);
+
                         // 创建坏像素列表
                         int listSize = 0;
                         ret = XISLApi.Acquisition_CreatePixelMap(
@@ -855,7 +866,6 @@ namespace BrameVan.Hardware.Detector.Implementations
                 catch (Exception ex)
                 {
                     var errorResult = DetectorResult.Failure($"坏像素校正异常 | Bad pixel correction exception: {ex.Message}", ex);
-                    PublishError(errorResult);
                     return errorResult;
                 }
             }, cancellationToken);
@@ -1097,12 +1107,13 @@ namespace BrameVan.Hardware.Detector.Implementations
                     hAcqDesc, out frames, out verPixels, out horPixels, out misc,
                     out _, out actTaps, out _, out _, out _, out _);
 
-                // The size is counted in pixels, not bytes, because Rent and Marshal.Copy on
-                // short[] count elements.
+                // The size is counted in pixels, not bytes, because Marshal.Copy on short[] counts
+                // elements.
                 int bufferSize = (int)(verPixels * horPixels);
 
-                // 从池中租用数组
-                short[] imageData = _arrayPool.Rent(bufferSize);
+                // 每帧一个恰好 宽×高 的新数组：订阅者在后台线程读取，发布后不再复用
+                // A new array of exactly width × height per frame: background subscribers read it after Publish.
+                short[] imageData = new short[bufferSize];
 
                 // 复制图像数据
                 Marshal.Copy(_pAcqBuffer, imageData, 0, bufferSize);
@@ -1126,9 +1137,6 @@ namespace BrameVan.Hardware.Detector.Implementations
                 PublishImageCaptured(eventArgs);
 
                 _logger?.Debug($"图像采集完成，帧号：{frameNumber}，分辨率：{horPixels}x{verPixels} | Image captured, frame: {frameNumber}, resolution: {horPixels}x{verPixels}");
-
-                // 返回数组到池
-                _arrayPool.Return(imageData, clearArray: false);
 
                 // 设置帧结束事件
                 if (_hevEndFrame != IntPtr.Zero)
