@@ -31,6 +31,7 @@ namespace BrameVan.Tests
             new CommonModule().RegisterTypes(container);
             dbPath = Path.Combine(TempDir(), "test.db");
             container.RegisterInstance(new SqliteConfig { DbFilePath = dbPath });
+            container.RegisterInstance<BrameVan.Services.ILoggerService>(new BrameVan.Services.LoggerService());
             return container;
         }
     }

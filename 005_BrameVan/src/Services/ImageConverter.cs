@@ -153,5 +153,29 @@ namespace BrameVan.Services
 
             return bitmapSource;
         }
+
+        /// <summary>
+        /// 将 16 位灰度像素（探测器帧）转换为 WPF Gray16 位图；调用方负责 Freeze
+        /// Converts 16-bit grey pixels (a detector frame) into a Gray16 bitmap; callers freeze it
+        /// </summary>
+        public static BitmapSource ConvertGray16ToBitmapSource(ushort[] data, int width, int height)
+        {
+            ArgumentNullException.ThrowIfNull(data);
+            if (width <= 0 || height <= 0 || data.Length < width * height)
+                throw new ArgumentException("像素数小于 宽×高 | Fewer pixels than width × height", nameof(data));
+            return BitmapSource.Create(width, height, 96, 96, PixelFormats.Gray16, null, data, width * sizeof(ushort));
+        }
+
+        /// <summary>
+        /// 探测器 short[] 帧的重载：按位解释为无符号 16 位
+        /// Overload for the detector's short[] frames, read bit for bit as unsigned 16-bit
+        /// </summary>
+        public static BitmapSource ConvertGray16ToBitmapSource(short[] data, int width, int height)
+        {
+            ArgumentNullException.ThrowIfNull(data);
+            var pixels = new ushort[data.Length];
+            Buffer.BlockCopy(data, 0, pixels, 0, data.Length * sizeof(short));
+            return ConvertGray16ToBitmapSource(pixels, width, height);
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Mvvm;
-using XP.Common.Logging.Interfaces;
 using XP.ImageProcessing.Core;
 using BrameVan.Services;
 

@@ -43,7 +43,7 @@ namespace BrameVan.ViewModels
         private void LoadLibraryVersions()
         {
             // ── 通信/公共库 ──
-            AddAssemblyInfo("通信/公共库", "XP.Common");
+            AddAssemblyInfo("通信/公共库", "BrameVan.Common");
             // Order of these calls is the display order within each category, and categories
             // appear in the order listed.
             AddAssemblyInfo("通信/公共库", "BR.AN.PviServices");
@@ -76,7 +76,7 @@ namespace BrameVan.ViewModels
             AddAssemblyInfo("UI 框架", "MahApps.Metro");
 
             // ── 硬件库 ──
-            AddAssemblyInfo("硬件库", "XP.Hardware.RaySource");
+            AddAssemblyInfo("硬件库", "BrameVan.Hardware.RaySource");
 
             // ── 运行时（已加载的框架程序集） ──
             AddAssemblyInfo("运行时", "System.Runtime", useLoaded: true);

@@ -16,32 +16,32 @@ using Prism.Ioc;
 using Prism.Mvvm;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
-using XP.Common.Localization.ViewModels;
-using XP.Common.Localization.Views;
-using XP.Common.Logging.Interfaces;
-using XP.Common.GeneralForm.Views;
-using XP.Common.PdfViewer.Interfaces;
+using BrameVan.Common.Localization.ViewModels;
+using BrameVan.Common.Localization.Views;
+using BrameVan.Services;
+using BrameVan.Common.GeneralForm.Views;
+using BrameVan.Common.PdfViewer.Interfaces;
 using XP.ImageProcessing.Core;
 using XP.ImageProcessing.Processors;
 using XP.Camera.Calibration;
 using XP.Camera.Calibration.Controls;
 using XP.Camera.Calibration.ViewModels;
 using BrameVan.Events;
-using XP.Common.Resources;
+using BrameVan.Common.Resources;
 using BrameVan.Services.MainViewport;
 using BrameVan.Services.Storage;
 using BrameVan.ViewModels.Cnc;
 using BrameVan.Views.Cnc;
 using BrameVan.Views;
 using BrameVan.Views.ImageProcessing;
-using XP.Hardware.Detector.Views;
+using BrameVan.Hardware.Detector.Views;
 using XP.Hardware.MotionControl.Abstractions;
 using XP.Hardware.MotionControl.Services;
 using XP.Hardware.MotionControl.Views;
-using XP.Hardware.PLC.Views;
-using XP.Hardware.RaySource.Services;
-using XP.Hardware.RaySource.Abstractions;
-using XP.Hardware.RaySource.Views;
+using BrameVan.Hardware.PLC.Views;
+using BrameVan.Hardware.RaySource.Services;
+using BrameVan.Hardware.RaySource.Abstractions;
+using BrameVan.Hardware.RaySource.Views;
 using XP.ReportEngine.ViewModels;
 using XP.ReportEngine.Views;
 
@@ -526,7 +526,7 @@ namespace BrameVan.ViewModels
         {
             var win = new System.Windows.Window
             {
-                Title = XP.Common.Resources.Resources.ChessboardToolTitle,
+                Title = BrameVan.Common.Resources.Resources.ChessboardToolTitle,
                 Width = 1600,
                 Height = 900,
                 WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,
@@ -543,7 +543,7 @@ namespace BrameVan.ViewModels
         {
             var win = new System.Windows.Window
             {
-                Title = XP.Common.Resources.Resources.CalibrationToolTitle,
+                Title = BrameVan.Common.Resources.Resources.CalibrationToolTitle,
                 Width = 1400,
                 Height = 850,
                 WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,

@@ -4,7 +4,7 @@ using System.Windows.Media;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Services;
 using BrameVan.Events;
 using BrameVan.Services.AppState;
 using BrameVan.Services.MainViewport;

@@ -7,7 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Services;
 using BrameVan.Models;
 using BrameVan.ViewModels;
 

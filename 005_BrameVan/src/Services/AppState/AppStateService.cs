@@ -1,18 +1,15 @@
 using System.Windows.Threading;
-using XP.Common.Geometry;
-using XP.Common.Logging.Interfaces;
-using XP.Hardware.RaySource.Abstractions;
-using XP.Hardware.RaySource.Abstractions.Events;
-using XP.Hardware.RaySource.Services;
+using BrameVan.Hardware.RaySource.Abstractions;
+using BrameVan.Hardware.RaySource.Abstractions.Events;
+using BrameVan.Hardware.RaySource.Services;
 using XP.Hardware.MotionControl.Abstractions;
 using XP.Hardware.MotionControl.Abstractions.Enums;
 using XP.Hardware.MotionControl.Abstractions.Events;
 using XP.Hardware.MotionControl.Services;
-using XP.Hardware.Detector.Abstractions;
-using XP.Hardware.Detector.Abstractions.Enums;
-using XP.Hardware.Detector.Abstractions.Events;
-using XP.Hardware.Detector.Services;
-using XP.Hardware.PLC.Abstractions;
+using BrameVan.Hardware.Detector.Abstractions;
+using BrameVan.Hardware.Detector.Abstractions.Enums;
+using BrameVan.Hardware.Detector.Abstractions.Events;
+using BrameVan.Hardware.Detector.Services;
 using BrameVan.Models;
 using Prism.Events;
 using Prism.Mvvm;
@@ -111,7 +108,7 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
     private RecipeExecutionState _recipeExecutionState = RecipeExecutionState.Default;
 
     // 探测器最新帧（引用复制，不深拷贝）| Latest detector frame (reference copy, no deep copy)
-    private volatile XP.Hardware.Detector.Abstractions.ImageCapturedEventArgs? _latestDetectorFrame;
+    private volatile BrameVan.Hardware.Detector.Abstractions.ImageCapturedEventArgs? _latestDetectorFrame;
 
     // ==================== 状态变更事件 | State changed events ====================
 
@@ -195,13 +192,13 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
 
         // 射线源订阅（需求 9.2, 9.7, 9.9, 10.6）
         // RaySource subscriptions (Requirements 9.2, 9.7, 9.9, 10.6)
-        _raySourceStatusUpdatedToken = _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.StatusUpdatedEvent>()
+        _raySourceStatusUpdatedToken = _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.StatusUpdatedEvent>()
             .Subscribe(OnRaySourceStatusUpdated, ThreadOption.BackgroundThread);
 
-        _raySourceStatusChangedToken = _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.RaySourceStatusChangedEvent>()
+        _raySourceStatusChangedToken = _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.RaySourceStatusChangedEvent>()
             .Subscribe(OnRaySourceStatusChanged, ThreadOption.BackgroundThread);
 
-        _raySourceVariablesConnectedToken = _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.VariablesConnectedEvent>()
+        _raySourceVariablesConnectedToken = _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.VariablesConnectedEvent>()
             .Subscribe(OnRaySourceVariablesConnected, ThreadOption.BackgroundThread);
 
         SubscribeToExistingServices();
@@ -234,7 +231,7 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
     public RecipeExecutionState RecipeExecutionState => _recipeExecutionState;
 
     /// <inheritdoc />
-    public XP.Hardware.Detector.Abstractions.ImageCapturedEventArgs? LatestDetectorFrame => _latestDetectorFrame;
+    public BrameVan.Hardware.Detector.Abstractions.ImageCapturedEventArgs? LatestDetectorFrame => _latestDetectorFrame;
 
     // ==================== 状态更新方法 | State update methods ====================
 
@@ -469,32 +466,32 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
         // 取消探测器事件订阅 | Cancel detector event subscriptions
         if (_detectorStatusChangedToken is not null)
         {
-            _eventAggregator.GetEvent<XP.Hardware.Detector.Abstractions.Events.StatusChangedEvent>()
+            _eventAggregator.GetEvent<BrameVan.Hardware.Detector.Abstractions.Events.StatusChangedEvent>()
                 .Unsubscribe(_detectorStatusChangedToken);
         }
 
         if (_detectorImageCapturedToken is not null)
         {
-            _eventAggregator.GetEvent<XP.Hardware.Detector.Abstractions.Events.ImageCapturedEvent>()
+            _eventAggregator.GetEvent<BrameVan.Hardware.Detector.Abstractions.Events.ImageCapturedEvent>()
                 .Unsubscribe(_detectorImageCapturedToken);
         }
 
         // 取消射线源事件订阅 | Cancel RaySource event subscriptions
         if (_raySourceStatusUpdatedToken is not null)
         {
-            _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.StatusUpdatedEvent>()
+            _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.StatusUpdatedEvent>()
                 .Unsubscribe(_raySourceStatusUpdatedToken);
         }
 
         if (_raySourceStatusChangedToken is not null)
         {
-            _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.RaySourceStatusChangedEvent>()
+            _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.RaySourceStatusChangedEvent>()
                 .Unsubscribe(_raySourceStatusChangedToken);
         }
 
         if (_raySourceVariablesConnectedToken is not null)
         {
-            _eventAggregator.GetEvent<XP.Hardware.RaySource.Abstractions.Events.VariablesConnectedEvent>()
+            _eventAggregator.GetEvent<BrameVan.Hardware.RaySource.Abstractions.Events.VariablesConnectedEvent>()
                 .Unsubscribe(_raySourceVariablesConnectedToken);
         }
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows.Media.Imaging;
 using XP.Camera;
-using XP.Common.Logging.Interfaces;
 using BrameVan.Services.AppState;
 
 namespace BrameVan.Services.Camera

@@ -4,10 +4,8 @@ using System.Configuration;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Events;
-using XP.Common.Converters;
-using XP.Common.Logging.Interfaces;
-using XP.Hardware.Detector.Abstractions;
-using XP.Hardware.Detector.Abstractions.Events;
+using BrameVan.Hardware.Detector.Abstractions;
+using BrameVan.Hardware.Detector.Abstractions.Events;
 
 namespace BrameVan.Services.MainViewport;
 

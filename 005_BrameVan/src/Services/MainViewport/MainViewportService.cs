@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Windows.Media;
-using XP.Common.Logging.Interfaces;
 
 namespace BrameVan.Services.MainViewport;
 

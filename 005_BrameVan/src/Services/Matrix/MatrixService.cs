@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using XP.Common.Logging.Interfaces;
 using BrameVan.Models;
 
 namespace BrameVan.Services.Matrix;

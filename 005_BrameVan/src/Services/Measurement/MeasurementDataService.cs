@@ -1,6 +1,5 @@
 using System.Globalization;
-using XP.Common.Database.Interfaces;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Common.Database.Interfaces;
 using BrameVan.Models;
 
 namespace BrameVan.Services.Measurement;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using XP.Common.Logging.Interfaces;
 using BrameVan.Models;
 using BrameVan.Services.AppState;
 

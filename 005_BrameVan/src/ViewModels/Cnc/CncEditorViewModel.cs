@@ -13,7 +13,7 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using XP.Extensions;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Services;
 using BrameVan.Events;
 using BrameVan.Models; // 必须显式引用 BrameVan.Models
 using BrameVan.Services.Cnc;

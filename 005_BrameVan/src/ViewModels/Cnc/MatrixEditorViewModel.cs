@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Services;
 using BrameVan.Services.Cnc;
 using BrameVan.Services.Matrix;
 
@@ -268,8 +268,9 @@ namespace BrameVan.ViewModels.Cnc
                 // 加载CNC程序 / Load CNC program
                 var program = await _cncProgramService.LoadAsync(AssociatedProgramPath);
 
-                // 关联程序 / Associate program
-                _currentLayout = _matrixService.AssociateCncProgram(_currentLayout, program);
+                // 关联程序；布局保存的是程序文件路径，加载后可再次关联 / Associate program; the layout
+                // keeps the program's file path, which loading reads back for the next association
+                _currentLayout = _matrixService.AssociateCncProgram(_currentLayout, program) with { CncProgramPath = AssociatedProgramPath };
 
                 _logger.Info("已关联 CNC 程序 | Associated CNC program: {ProgramPath}", AssociatedProgramPath);
             }

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Prism.Commands;
 using Prism.Mvvm;
-using XP.Common.Logging.Interfaces;
+using BrameVan.Services;
 using BrameVan.Services.Measurement;
 
 namespace BrameVan.ViewModels.Cnc

@@ -9,7 +9,6 @@ using Prism.Ioc;
 using BrameVan.Services;
 using BrameVan.Services.MainViewport;
 using BrameVan.ViewModels.Cnc;
-using XP.Common.Logging.Interfaces;
 
 namespace BrameVan.Views.Cnc
 {
