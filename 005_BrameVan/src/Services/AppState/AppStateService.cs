@@ -1,6 +1,7 @@
 using System.Windows.Threading;
 using BrameVan.Hardware.RaySource.Abstractions;
 using BrameVan.Hardware.RaySource.Abstractions.Events;
+using BrameVan.Hardware.RaySource.Abstractions.Enums;
 using BrameVan.Hardware.RaySource.Services;
 using XP.Hardware.MotionControl.Abstractions;
 using XP.Hardware.MotionControl.Abstractions.Enums;
@@ -668,8 +669,8 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
             return;
         }
 
-        // Only WarmUp sets IsOn to true here; every other status sets it to false.
-        var isOn = status == RaySourceStatus.WarmUp;
+        // The beam is on while the source is open or warming up; Closed sets it to false.
+        var isOn = status == RaySourceStatus.Opened || status == RaySourceStatus.WarmUp;
         // Reading the state and then writing it back is not atomic. A status update that lands in
         // between can be overwritten with an older voltage and power.
         var current = _raySourceState;

@@ -457,7 +457,7 @@ namespace BrameVan.Services.Cnc
                         // Update the main viewport to show the processed image.
                         _mainViewportService?.SetManualImage(
                             resultImage,
-                            "CNC Node: " + inspectionNode.Name);
+                            MainViewportService.CncResultSource + inspectionNode.Name);
                     }
                 }
                 catch (Exception ex)

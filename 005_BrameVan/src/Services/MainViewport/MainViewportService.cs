@@ -125,29 +125,37 @@ public sealed class MainViewportService : IMainViewportService
     public void SetRealtimeDisplayEnabled(bool isEnabled)
     {
         var changed = false;
+        var refused = false;
         lock (_syncRoot)
         {
-            // This returns early without raising StateChanged, so the caller gets no sign that the
-            // request was refused.
             if (!isEnabled && _isCncRunning)
             {
                 // CNC guard is enforced in the service layer, not left to callers
                 _logger.Warn("CNC 正在运行，忽略 SetRealtimeDisplayEnabled(false) 调用");
-                return;
+                refused = true;
             }
-
-            // Switching from ManualImage back to LiveDetector also counts as a change
-            changed = _isRealtimeDisplayEnabled != isEnabled
-                      || (isEnabled && _currentSourceMode == MainViewportSourceMode.ManualImage);
-            _isRealtimeDisplayEnabled = isEnabled;
-
-            // Disabling only sets the flag and keeps the current image on screen. Enabling also
-            // leaves manual mode.
-            if (isEnabled)
+            else
             {
-                _currentSourceMode = MainViewportSourceMode.LiveDetector;
-                ApplyLiveDetectorDisplay_NoLock();
+                // Switching from ManualImage back to LiveDetector also counts as a change
+                changed = _isRealtimeDisplayEnabled != isEnabled
+                          || (isEnabled && _currentSourceMode == MainViewportSourceMode.ManualImage);
+                _isRealtimeDisplayEnabled = isEnabled;
+
+                // Disabling only sets the flag and keeps the current image on screen. Enabling also
+                // leaves manual mode.
+                if (isEnabled)
+                {
+                    _currentSourceMode = MainViewportSourceMode.LiveDetector;
+                    ApplyLiveDetectorDisplay_NoLock();
+                }
             }
+        }
+
+        // A refusal is announced too, so a caller that already shows "off" reads the flag back.
+        if (refused)
+        {
+            RaiseStateChanged();
+            return;
         }
 
         if (!changed)
@@ -218,6 +226,11 @@ public sealed class MainViewportService : IMainViewportService
         if (raise) RaiseStateChanged();
     }
 
+    /// <summary>
+    /// 运行中的 CNC 推送结果图时使用的来源前缀 | Source prefix of the result images a CNC run pushes
+    /// </summary>
+    public const string CncResultSource = "CNC Node: ";
+
     public void SetManualImage(ImageSource? image, string? filePath)
     {
         // A null image is ignored, and the previous manual image and mode are kept.
@@ -227,8 +240,8 @@ public sealed class MainViewportService : IMainViewportService
 
         lock (_syncRoot)
         {
-            // Reject manual image loads while CNC is running
-            if (_isCncRunning)
+            // Reject manual image loads while CNC is running; the run's own results are shown
+            if (_isCncRunning && !(filePath?.StartsWith(CncResultSource, StringComparison.Ordinal) ?? false))
             {
                 _logger.Warn("CNC 正在运行，忽略 SetManualImage 调用");
                 return;
@@ -251,7 +264,8 @@ public sealed class MainViewportService : IMainViewportService
         var stateChanged = false;
         lock (_syncRoot)
         {
-            // Stopping CNC leaves the current mode as it is and raises no StateChanged event.
+            // Every change of the flag is announced; stopping leaves the current mode as it is.
+            stateChanged = _isCncRunning != isRunning;
             _isCncRunning = isRunning;
             // When CNC starts, force switch to live detector display
             if (isRunning && _currentSourceMode == MainViewportSourceMode.ManualImage)
