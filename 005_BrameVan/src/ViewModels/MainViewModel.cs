@@ -145,6 +145,8 @@ namespace BrameVan.ViewModels
         private Window? _realTimeLogViewerWindow;
         private Window? _settingsWindow;
         private Window? _toolboxWindow;
+        private Window? _imageProcessingWindow;
+        private Window? _pipelineEditorWindow;
         private Window? _raySourceConfigWindow;
         private Window? _reportConfigWindow;
         private string _licenseInfo = "当前时间";
@@ -308,6 +310,8 @@ namespace BrameVan.ViewModels
             EditPropertiesCommand = new DelegateCommand(OnEditProperties);
 
             LoadImageCommand = new DelegateCommand(ExecuteLoadImage);
+            OpenImageProcessingCommand = new DelegateCommand(() => ShowOrActivate(_imageProcessingWindow, w => _imageProcessingWindow = w, () => new ImageProcessingWindow(), "图像处理"));
+            OpenPipelineEditorCommand = new DelegateCommand(() => ShowOrActivate(_pipelineEditorWindow, w => _pipelineEditorWindow = w, () => new PipelineEditorWindow(), "流水线编辑器"));
             OpenCncEditorCommand = new DelegateCommand(ExecuteOpenCncEditor);
             OpenMatrixEditorCommand = new DelegateCommand(() => ShowWindow(new MatrixEditorWindow(), "矩阵编辑"));
             OpenToolboxCommand = new DelegateCommand(ExecuteOpenToolbox);

@@ -64,6 +64,13 @@ namespace BrameVan.Views
         /// </summary>
         private void OnParameterChanged(object sender, EventArgs e)
         {
+            // The edited processor's values become the view model's parameters, which Apply uses.
+            if (DataContext is ImageProcessingViewModel vm && vm.SelectedProcessor != null && _imageProcessingService != null)
+            {
+                var processor = _imageProcessingService.GetProcessor(vm.SelectedProcessor);
+                foreach (var parameter in vm.CurrentParameters)
+                    parameter.Value = processor.GetParameter(parameter.Name);
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Windows;
+using Prism.Ioc;
+using BrameVan.ViewModels;
 
 namespace BrameVan.Views;
 
@@ -8,5 +10,6 @@ public partial class ImageProcessingWindow : Window
     {
         // Loads the window's XAML layout; named elements stay null until this returns.
         InitializeComponent();
+        DataContext = ContainerLocator.Current?.Resolve<ImageProcessingViewModel>();
     }
 }

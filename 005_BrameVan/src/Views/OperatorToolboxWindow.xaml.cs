@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
+using Prism.Ioc;
+using BrameVan.ViewModels;
 
 namespace BrameVan.Views
 {
@@ -8,6 +10,19 @@ namespace BrameVan.Views
         public OperatorToolboxWindow()
         {
             InitializeComponent();
+            DataContext = ContainerLocator.Current?.Resolve<OperatorToolboxViewModel>();
+        }
+
+        /// <summary>
+        /// Dragging an operator hands its key to the pipeline editor, which adds it as a new step.
+        /// </summary>
+        private void Operator_PreviewMouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.LeftButton == MouseButtonState.Pressed
+                && (e.OriginalSource as FrameworkElement)?.DataContext is OperatorDescriptor descriptor)
+            {
+                DragDrop.DoDragDrop((DependencyObject)sender, new DataObject("PipelineOperatorKey", descriptor.Key), DragDropEffects.Copy);
+            }
         }
 
         /// <summary>
