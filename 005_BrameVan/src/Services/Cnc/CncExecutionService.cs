@@ -462,8 +462,8 @@ namespace BrameVan.Services.Cnc
                 }
                 catch (Exception ex)
                 {
-                    // Failures, including cancellation, are recorded as a Failed node result
-                    // rather than rethrown, so the result and snapshot are still persisted below.
+                    // Failures, including cancellation, are recorded as a Failed node result and
+                    // persisted below before the failure is reported to the run.
                     _logger.ForModule<CncExecutionService>().Warn(
                         "Pipeline execution failed for node '{0}': {1}", inspectionNode.Name, ex.Message);
                     nodeResult.Status = InspectionNodeStatus.Failed;
@@ -473,6 +473,8 @@ namespace BrameVan.Services.Cnc
             // A store failure here propagates to the caller's catch, so the node is reported as
             // failed even if its pipeline succeeded.
             await _store.AppendNodeResultAsync(nodeResult, detail: null, pipelineSnapshot, assets);
+            if (nodeResult.Status == InspectionNodeStatus.Failed)
+                throw new ImageProcessingException($"Pipeline failed for node '{inspectionNode.Name}'");
             return resultImage;
         }
 

@@ -12,12 +12,10 @@ using System.Windows;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
-using XP.Extensions;
 using BrameVan.Services;
 using BrameVan.Events;
 using BrameVan.Models; // 必须显式引用 BrameVan.Models
 using BrameVan.Services.Cnc;
-using BrameVan.Services.Inspection;
 using BrameVan.Services.Storage;
 using BrameVan.Services.AppState;
 
@@ -579,7 +577,7 @@ namespace BrameVan.ViewModels.Cnc
                             $"{r.DetectorSwing.ToString(fmt)},{r.StageRotation.ToString(fmt)},{r.FixtureRotation.ToString(fmt)}," +
                             $"{r.FOD.ToString(fmt)},{r.FDD.ToString(fmt)},{r.Magnification.ToString(fmt)}," +
                             $"{r.Voltage.ToString(fmt)},{r.Current.ToString(fmt)},,{r.IsRayOn}" +
-                            $",,,,,,,,,,",
+                            $",,,,,,,,,,,",
                         SaveNodeWithImageNode s =>
                             $"{s.Index},{s.NodeType},{Esc(s.Name)}," +
                             $"{s.MotionState.SourceZ.ToString(fmt)},{s.MotionState.DetectorZ.ToString(fmt)},{s.MotionState.StageX.ToString(fmt)},{s.MotionState.StageY.ToString(fmt)}," +
@@ -587,7 +585,7 @@ namespace BrameVan.ViewModels.Cnc
                             $"{s.MotionState.FOD.ToString(fmt)},{s.MotionState.FDD.ToString(fmt)},{s.MotionState.Magnification.ToString(fmt)}," +
                             $"{s.RaySourceState.Voltage.ToString(fmt)},,{s.RaySourceState.Power.ToString(fmt)},{s.RaySourceState.IsOn}," +
                             $"{s.DetectorState.IsConnected},{s.DetectorState.FrameRate.ToString(fmt)},{Esc(s.DetectorState.Resolution)}," +
-                            $"{Esc(s.ImageFileName)},,,,,,",
+                            $"{Esc(s.ImageFileName)},,,,,,,",
                         SaveNodeNode s =>
                             $"{s.Index},{s.NodeType},{Esc(s.Name)}," +
                             $"{s.MotionState.SourceZ.ToString(fmt)},{s.MotionState.DetectorZ.ToString(fmt)},{s.MotionState.StageX.ToString(fmt)},{s.MotionState.StageY.ToString(fmt)}," +
@@ -595,31 +593,31 @@ namespace BrameVan.ViewModels.Cnc
                             $"{s.MotionState.FOD.ToString(fmt)},{s.MotionState.FDD.ToString(fmt)},{s.MotionState.Magnification.ToString(fmt)}," +
                             $"{s.RaySourceState.Voltage.ToString(fmt)},,{s.RaySourceState.Power.ToString(fmt)},{s.RaySourceState.IsOn}," +
                             $"{s.DetectorState.IsConnected},{s.DetectorState.FrameRate.ToString(fmt)},{Esc(s.DetectorState.Resolution)}" +
-                            $",,,,,,,",
+                            $",,,,,,,,",
                         SavePositionNode s =>
                             $"{s.Index},{s.NodeType},{Esc(s.Name)}," +
                             $"{s.MotionState.SourceZ.ToString(fmt)},{s.MotionState.DetectorZ.ToString(fmt)},{s.MotionState.StageX.ToString(fmt)},{s.MotionState.StageY.ToString(fmt)}," +
                             $"{s.MotionState.DetectorSwing.ToString(fmt)},{s.MotionState.StageRotation.ToString(fmt)},{s.MotionState.FixtureRotation.ToString(fmt)}," +
                             $"{s.MotionState.FOD.ToString(fmt)},{s.MotionState.FDD.ToString(fmt)},{s.MotionState.Magnification.ToString(fmt)}" +
-                            $",,,,,,,,,,,,,,",
+                            $",,,,,,,,,,,,,,,",
                         InspectionModuleNode insp =>
                             $"{insp.Index},{insp.NodeType},{Esc(insp.Name)}" +
-                            $",,,,,,,,,,,,,,,,,,,,,,,{Esc(insp.Pipeline?.Name ?? string.Empty)}",
+                            $",,,,,,,,,,,,,,,,,,,,,,,,,{Esc(insp.Pipeline?.Name ?? string.Empty)}",
                         InspectionMarkerNode marker =>
                             $"{marker.Index},{marker.NodeType},{Esc(marker.Name)}" +
-                            $",,,,,,,,,,,,,,,,,{Esc(marker.MarkerType)},{marker.MarkerX.ToString(fmt)},{marker.MarkerY.ToString(fmt)},,,",
+                            $",,,,,,,,,,,,,,,,,,,{Esc(marker.MarkerType)},{marker.MarkerX.ToString(fmt)},{marker.MarkerY.ToString(fmt)},,,,",
                         PauseDialogNode pause =>
                             $"{pause.Index},{pause.NodeType},{Esc(pause.Name)}" +
-                            $",,,,,,,,,,,,,,,,,,,,{Esc(pause.DialogTitle)},{Esc(pause.DialogMessage)},,",
+                            $",,,,,,,,,,,,,,,,,,,,,,{Esc(pause.DialogTitle)},{Esc(pause.DialogMessage)},,",
                         WaitDelayNode delay =>
                             $"{delay.Index},{delay.NodeType},{Esc(delay.Name)}" +
-                            $",,,,,,,,,,,,,,,,,,,,,,{delay.DelayMilliseconds},",
+                            $",,,,,,,,,,,,,,,,,,,,,,,,{delay.DelayMilliseconds},",
                         CompleteProgramNode done =>
                             $"{done.Index},{done.NodeType},{Esc(done.Name)}" +
-                            $",,,,,,,,,,,,,,,,,,,,,,,",
+                            $",,,,,,,,,,,,,,,,,,,,,,,,,",
                         _ =>
                             $"{node.Index},{node.NodeType},{Esc(node.Name)}" +
-                            $",,,,,,,,,,,,,,,,,,,,,,,",
+                            $",,,,,,,,,,,,,,,,,,,,,,,,,",
                     };
                     sb.AppendLine(line);
                 }
