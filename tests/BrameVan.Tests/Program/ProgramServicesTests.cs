@@ -48,6 +48,25 @@ namespace BrameVan.Tests.Program
         }
 
         [Fact]
+        public void CncProgram_InsertingBeforeASavePositionKeepsItsChildrenRightAfterIt()
+        {
+            var service = Resolve<ICncProgramService, CncProgramService>();
+            var save = service.CreateNode(CncNodeType.SavePosition);
+            var module = service.CreateNode(CncNodeType.InspectionModule);
+            var marker = service.CreateNode(CncNodeType.InspectionMarker);
+            var program = service.InsertNode(service.InsertNode(service.InsertNode(service.CreateProgram("P"), -1, save), 0, module), 1, marker);
+
+            program = service.InsertNode(program, -1, service.CreateNode(CncNodeType.ReferencePoint));
+            Assert.Equal(new[] { CncNodeType.ReferencePoint, CncNodeType.SavePosition, CncNodeType.InspectionModule, CncNodeType.InspectionMarker },
+                program.Nodes.Select(n => n.NodeType));
+            Assert.Equal((1, 2, 3), (program.Nodes[1].Index, program.Nodes[2].Index, program.Nodes[3].Index));
+
+            program = service.RemoveNode(program, 2);
+            Assert.Equal(new[] { save.Id, marker.Id }, program.Nodes.Skip(1).Select(n => n.Id));
+            Assert.Equal(2, program.Nodes[2].Index);
+        }
+
+        [Fact]
         public async Task CncProgram_SaveThenLoad_KeepsEveryNodeTypeAndItsFields()
         {
             var service = Resolve<ICncProgramService, CncProgramService>();
