@@ -153,6 +153,7 @@ namespace BrameVan.ViewModels
             MeasurementToolMode.PointLineDistance => "点线距测量 - 请按工具提示继续操作",
             MeasurementToolMode.Angle => "角度测量 - 功能待接入",
             MeasurementToolMode.ThroughHoleFillRate => "通孔填锡率测量 - 功能待接入",
+            MeasurementToolMode.BubbleMeasure => "气泡测量 - 请在图像上拖出矩形区域",
             _ => string.Empty
         };
 
