@@ -18,9 +18,12 @@ namespace BrameVan.Views
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // A view model set from outside wins. In that case _viewModel stays null, so the
-            // double-click handler does nothing.
-            if (DataContext is NavigationPropertyPanelViewModel) return;
+            // A view model set from outside wins, and the double-click handler uses it.
+            if (DataContext is NavigationPropertyPanelViewModel given)
+            {
+                _viewModel = given;
+                return;
+            }
 
             // App 模式：直接 Prism 容器解析
             if (AppBootstrapper.Instance is { } bootstrapper)
@@ -35,7 +38,8 @@ namespace BrameVan.Views
             // 双击：记录点击位置的图像像素坐标
             if (e.ClickCount == 2)
             {
-                if (_viewModel?.CameraImageSource == null) return;
+                // The placeholder shown without a camera frame is not an image to measure.
+                if (_viewModel?.CameraImageSource == null || _viewModel.CameraImageSource == _viewModel.DefaultImageSource) return;
 
                 var img = (Image)sender;
                 var pos = e.GetPosition(img);
