@@ -45,6 +45,7 @@ namespace BrameVan.Common.Logging
             var loggerConfig = new LoggerConfiguration()
                 .MinimumLevel.Is(minimumLevel)
                 .Enrich.FromLogContext()
+                .WriteTo.Sink(RealTimeLogSink.Instance)
                 .WriteTo.File(
                     path: Path.Combine(config.LogPath, "app_.log"),
                     outputTemplate:

@@ -1,8 +1,11 @@
 using BrameVan.Common.Database.Implementations;
 using BrameVan.Common.Database.Interfaces;
 using BrameVan.Common.Helpers;
+using BrameVan.Common.Localization.ViewModels;
 using BrameVan.Common.Logging.Implementations;
 using BrameVan.Common.Logging.Interfaces;
+using BrameVan.Common.PdfViewer.Implementations;
+using BrameVan.Common.PdfViewer.Interfaces;
 using Prism.Ioc;
 using Prism.Modularity;
 
@@ -31,6 +34,9 @@ namespace BrameVan.Common.Module
             // SQLite 配置与共享上下文（单连接，全程序一个实例）
             containerRegistry.RegisterInstance(ConfigLoader.LoadSqliteConfig());
             containerRegistry.RegisterSingleton<IDbContext, SqliteContext>();
+            // PDF 查看与界面语言切换 | PDF viewing and the UI language switcher
+            containerRegistry.Register<IPdfViewerService, SystemPdfViewerService>();
+            containerRegistry.Register<LanguageSwitcherViewModel>();
         }
     }
 }

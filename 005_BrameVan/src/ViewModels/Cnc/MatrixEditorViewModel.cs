@@ -293,9 +293,9 @@ namespace BrameVan.ViewModels.Cnc
 
             try
             {
-                // The file name carries the layout Id. A relative path like this resolves against
-                // the process's current directory.
-                var filePath = $"matrix_{_currentLayout.Id}.json";
+                // The same file that loading reads. A relative path like this resolves against the
+                // process's current directory.
+                var filePath = "matrix_layout.json";
                 await _matrixService.SaveAsync(_currentLayout, filePath);
                 _logger.Info("矩阵布局已保存 | Matrix layout saved: {FilePath}", filePath);
             }
@@ -367,6 +367,7 @@ namespace BrameVan.ViewModels.Cnc
                 var selectedCellVm = Cells.FirstOrDefault(c =>
                     c.Row == SelectedCell.Row && c.Column == SelectedCell.Column);
                 SelectedCell = selectedCellVm ?? Cells.FirstOrDefault();
+                if (SelectedCell != null) SelectedCell.IsSelected = true;
             }
         }
 
