@@ -505,8 +505,10 @@ namespace BrameVan.Hardware.Detector.Implementations
                         return DetectorResult.Failure($"单帧采集失败 | Failed to acquire single frame: {ret}");
                     }
 
-                    // 等待采集完成
+                    // 等待帧完成，再等待这次单帧采集结束，之后的采集才会被接受
+                    // Wait for the frame, then for the one-frame acquisition to end, so the next call is accepted
                     uint waitResult = XISLApi.WaitForSingleObject(_hevEndFrame, 5000);
+                    if (waitResult == 0) waitResult = XISLApi.WaitForSingleObject(_hevEndAcq, 5000);
                     if (waitResult != 0) // WAIT_OBJECT_0
                     {
                         return DetectorResult.Failure("单帧采集超时 | Single frame acquisition timeout");
@@ -852,7 +854,7 @@ namespace BrameVan.Hardware.Detector.Implementations
                             }
                         }
 
-                        var result = DetectorResult.Success($"坏像素校正完成，检测到 {listSize} 个坏像素 | Bad pixel correction completed, detected {listSize} bad pixels");
+                        var result = DetectorResult.Success($"坏像素校正完成，检测到 {listSize / 4} 个坏像素 | Bad pixel correction completed, detected {listSize / 4} bad pixels");
                         PublishCorrectionCompleted(CorrectionType.BadPixel, result);
                         return result;
                     }

@@ -28,10 +28,10 @@ namespace BrameVan.Hardware.Detector.ViewModels
             ApplyGainCommand = new DelegateCommand(async () => await RunAsync(d => d.SetGainModeAsync(GainMode)));
             ApplyBinningCommand = new DelegateCommand(async () => await RunAsync(d => d.SetBinningModeAsync(BinningMode)));
             ApplyRoiCommand = new DelegateCommand(async () => await RunAsync(d => d.SetROIAsync(RoiX, RoiY, RoiWidth, RoiHeight)));
-            DarkCorrectionCommand = new DelegateCommand(async () => await RunAsync(d => d.DarkCorrectionAsync(CorrectionFrames)));
-            GainCorrectionCommand = new DelegateCommand(async () => await RunAsync(d => d.GainCorrectionAsync(CorrectionFrames)));
-            BadPixelCorrectionCommand = new DelegateCommand(async () => await RunAsync(d => d.BadPixelCorrectionAsync()));
-            AutoCorrectionCommand = new DelegateCommand(async () => await RunAsync(d => d.AutoCorrectionAsync(CorrectionFrames)));
+            DarkCorrectionCommand = new DelegateCommand(async () => await CorrectAsync(d => d.DarkCorrectionAsync(CorrectionFrames)));
+            GainCorrectionCommand = new DelegateCommand(async () => await CorrectAsync(d => d.GainCorrectionAsync(CorrectionFrames)));
+            BadPixelCorrectionCommand = new DelegateCommand(async () => await CorrectAsync(d => d.BadPixelCorrectionAsync()));
+            AutoCorrectionCommand = new DelegateCommand(async () => await CorrectAsync(d => d.AutoCorrectionAsync(CorrectionFrames)));
             Refresh();
         }
 
@@ -86,6 +86,19 @@ namespace BrameVan.Hardware.Detector.ViewModels
         }
 
         public Task ApplyExposureAsync() => RunAsync(d => d.SetExposureTimeAsync(ExposureTime));
+
+        /// <summary>
+        /// 校正需要就绪状态：先停止正在进行的采集，校正后再恢复实时图像
+        /// Corrections need Ready: a running acquisition is stopped first and started again afterwards
+        /// </summary>
+        public async Task CorrectAsync(Func<IVarexDetector, Task<DetectorResult>> correction)
+        {
+            bool wasAcquiring = _detectorService.Status == DetectorStatus.Acquiring;
+            if (wasAcquiring) await _detectorService.StopAcquisitionAsync();
+            await RunAsync(correction);
+            if (wasAcquiring) await _detectorService.StartAcquisitionAsync();
+            RaisePropertyChanged(nameof(Status));
+        }
 
         /// <summary>对探测器执行一次调用并显示结果 | Runs one detector call and shows its result</summary>
         public async Task RunAsync(Func<IVarexDetector, Task<DetectorResult>> call)

@@ -428,8 +428,8 @@ namespace BrameVan.Hardware.RaySource.Services
 
             try
             {
-                // 执行紧急关闭
-                EmergencyShutdownAsync().Wait();
+                // 执行紧急关闭（在线程池上运行，避免调用线程的同步上下文阻塞其后续操作）
+                Task.Run(() => EmergencyShutdownAsync()).Wait();
 
                 // 释放射线源实例
                 _currentSource?.Dispose();

@@ -63,7 +63,7 @@ namespace BrameVan.Tests.Detector
         }
 
         [Fact]
-        public async Task SingleFrame_IsPublishedOnce_AlsoAfterAContinuousRun()
+        public async Task SingleFrame_IsPublishedOnce_AlsoAfterAContinuousRun_AndLeavesThePanelFreeForTheNextCall()
         {
             var rig = await Initialized();
             await rig.Varex.SetExposureTimeAsync(20);
@@ -78,6 +78,49 @@ namespace BrameVan.Tests.Detector
             Assert.True(result.IsSuccess, result.ErrorMessage);
             Assert.Single(frames);
             Assert.Equal(DetectorStatus.Ready, rig.Service.Status);
+
+            for (int round = 0; round < 10; round++)
+            {
+                Assert.True((await rig.Service.AcquireSingleFrameAsync()).IsSuccess);
+                Assert.True((await rig.Service.AcquireSingleFrameAsync()).IsSuccess);
+                Assert.True((await rig.Service.StartAcquisitionAsync()).IsSuccess);
+                Assert.True((await rig.Service.StopAcquisitionAsync()).IsSuccess);
+            }
+        }
+
+        [Fact]
+        public async Task CorrectionsFromTheSettingsWindow_DuringTheLiveView_ReachTheFrames_AndTheLiveViewResumes()
+        {
+            var rig = await Initialized();
+            await rig.Varex.SetExposureTimeAsync(10);
+            var frames = new ConcurrentQueue<ImageCapturedEventArgs>();
+            var corrections = new ConcurrentQueue<CorrectionCompletedEventArgs>();
+            rig.Events.GetEvent<ImageCapturedEvent>().Subscribe(frames.Enqueue, ThreadOption.BackgroundThread);
+            rig.Events.GetEvent<CorrectionCompletedEvent>().Subscribe(corrections.Enqueue);
+            await rig.Service.StartAcquisitionAsync();
+            Assert.True(TestSupport.WaitUntil(() => frames.Count > 0));
+            var raw = frames.Last().ImageData.Select(v => (ushort)v).ToArray();
+            var window = new DetectorConfigViewModel(rig.Service, rig.Container) { CorrectionFrames = 3 };
+
+            window.DarkCorrectionCommand.Execute();
+            Assert.True(TestSupport.WaitUntil(() => window.Message.Contains("Dark correction completed") && rig.Service.Status == DetectorStatus.Acquiring), window.Message);
+            frames.Clear();
+            Assert.True(TestSupport.WaitUntil(() => frames.Count > 0));
+            var dark = frames.Last().ImageData.Select(v => (ushort)v).ToArray();
+
+            window.AutoCorrectionCommand.Execute();
+            Assert.True(TestSupport.WaitUntil(() => window.Message.Contains("Auto correction completed") && rig.Service.Status == DetectorStatus.Acquiring), window.Message);
+            frames.Clear();
+            Assert.True(TestSupport.WaitUntil(() => frames.Count > 0));
+            var corrected = frames.Last().ImageData.Select(v => (ushort)v).ToArray();
+            await rig.Service.StopAcquisitionAsync();
+
+            // Uncorrected: a visible part of the 16-bit range over the dark level, hot pixels above it.
+            Assert.InRange(raw.Min(), 5000, 20000);
+            Assert.Equal(9, raw.Count(v => v >= 60000));
+            Assert.InRange(dark.Where((_, i) => raw[i] < 60000).Min(), raw.Min() - 1100, raw.Min() - 900);
+            Assert.Equal(0, corrected.Count(v => v > 45000));
+            Assert.Contains("检测到 9 个坏像素", corrections.Single(c => c.Type == CorrectionType.BadPixel).Result.Message);
         }
 
         [Fact]
@@ -114,6 +157,10 @@ namespace BrameVan.Tests.Detector
             window.BinningMode = BinningMode.Bin2x2;
             await window.RunAsync(d => d.SetBinningModeAsync(window.BinningMode));
             await window.RunAsync(d => d.SetROIAsync(1, 2, 30, 20));
+            var frames = new ConcurrentQueue<ImageCapturedEventArgs>();
+            rig.Events.GetEvent<ImageCapturedEvent>().Subscribe(frames.Enqueue);
+            await rig.Service.AcquireSingleFrameAsync();
+            Assert.Equal((32u, 24u, 32 * 24), (frames.Single().Width, frames.Single().Height, frames.Single().ImageData.Length));
             Assert.Equal((50u, GainMode.High, BinningMode.Bin2x2), (rig.Varex.GetExposureTime(), rig.Varex.GetGainMode(), rig.Varex.GetBinningMode()));
             Assert.Equal((1u, 2u, 30u, 20u), rig.Varex.GetROI());
 

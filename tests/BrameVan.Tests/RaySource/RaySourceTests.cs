@@ -127,6 +127,33 @@ namespace BrameVan.Tests.RaySource
             Assert.True(TestSupport.WaitUntil(() => updates.Any(u => u.IsXRayOn && u.ActualVoltage == 80f)));
         }
 
+        /// <summary>The UI thread's context while that thread is blocked: nothing posted to it runs.</summary>
+        private sealed class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object? state) { }
+        }
+
+        [Fact]
+        public void Dispose_OnTheBlockedUiThreadAtExit_Returns_WithBeamOffAndVariablesDisconnected()
+        {
+            var (service, events) = Initialized(21005);
+            var connected = new ConcurrentQueue<bool>();
+            events.GetEvent<VariablesConnectedEvent>().Subscribe(connected.Enqueue);
+            service.TurnOnAsync().GetAwaiter().GetResult();
+
+            var exit = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                service.Dispose();
+            }) { IsBackground = true };
+            exit.Start();
+
+            Assert.True(exit.Join(10000));
+            Assert.False(service.IsXRayOn);
+            Assert.False(service.IsInitialized);
+            Assert.Equal(new[] { false }, connected);
+        }
+
         [Fact]
         public void Settings_SavedToAFileOrTheAppSettings_LoadBack()
         {
