@@ -150,6 +150,7 @@ public class PipelineEditorViewModel : BindableBase, IPipelineEditorHostViewMode
     private void Append(PipelineNodeViewModel node)
     {
         node.Order = PipelineNodes.Count;
+        node.PropertyChanged += OnNodeChanged;
         foreach (var parameter in node.Parameters) parameter.PropertyChanged += OnParameterChanged;
         PipelineNodes.Add(node);
     }
@@ -189,8 +190,7 @@ public class PipelineEditorViewModel : BindableBase, IPipelineEditorHostViewMode
     private void ToggleOperator(PipelineNodeViewModel node)
     {
         if (node == null) return;
-        node.IsEnabled = !node.IsEnabled;
-        OnPipelineChanged();
+        node.IsEnabled = !node.IsEnabled; // 经 OnNodeChanged 通知更改 | reported through OnNodeChanged
     }
 
     private void Renumber()
@@ -199,6 +199,12 @@ public class PipelineEditorViewModel : BindableBase, IPipelineEditorHostViewMode
     }
 
     private void OnParameterChanged(object? sender, PropertyChangedEventArgs e) => OnPipelineChanged();
+
+    /// <summary>启停（复选框或切换命令）与参数更改走同一路径 | Enabling or disabling (check box or toggle command) takes the same path as a parameter edit</summary>
+    private void OnNodeChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PipelineNodeViewModel.IsEnabled)) OnPipelineChanged();
+    }
 
     /// <summary>流水线每次更改后调用：预览结果 | Called after each change: previews the result</summary>
     protected virtual void OnPipelineChanged() => _ = RefreshPreviewAsync();

@@ -1,10 +1,14 @@
+using System.Reflection;
 using System.Text.Json;
 using BrameVan.Models;
+using BrameVan.Services;
+using BrameVan.Services.AppState;
 using BrameVan.Services.Cnc;
 using BrameVan.Services.InspectionResults;
 using BrameVan.Services.Matrix;
 using BrameVan.Services.Measurement;
 using BrameVan.Services.Storage;
+using BrameVan.ViewModels.Cnc;
 using Prism.Ioc;
 using Xunit;
 
@@ -64,6 +68,47 @@ namespace BrameVan.Tests.Program
             program = service.RemoveNode(program, 2);
             Assert.Equal(new[] { save.Id, marker.Id }, program.Nodes.Skip(1).Select(n => n.Id));
             Assert.Equal(2, program.Nodes[2].Index);
+        }
+
+        /// <summary>Answers reads of the machine state with the values given; every other member does nothing.</summary>
+        public class MachineStateReads : DispatchProxy
+        {
+            public MotionState Motion = MotionState.Default;
+            public RaySourceState RaySource = RaySourceState.Default;
+
+            protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod!.Name switch
+            {
+                "get_MotionState" => Motion,
+                "get_RaySourceState" => RaySource,
+                "get_DetectorState" => DetectorState.Default,
+                _ => null
+            };
+        }
+
+        [Fact]
+        public void CncEditor_SaveNodes_CaptureTheMachinesCurrentAxesGeometryAndBeam()
+        {
+            var container = TestSupport.CommonContainer(out _);
+            container.Register<ICncProgramService, CncProgramService>();
+            container.Register<IPipelinePersistenceService, PipelinePersistenceService>();
+            container.RegisterInstance<IXpDataPathService>(new XpDataPathService(Path.Combine(TestSupport.TempDir(), "root.txt")));
+            container.RegisterInstance(DispatchProxy.Create<ICncExecutionService, MachineStateReads>());
+            var state = DispatchProxy.Create<IAppStateService, MachineStateReads>();
+            var reads = (MachineStateReads)(object)state;
+            // As AppStateService builds it: X, Y, Z, XRay, imaging angle, FDD, 6 × beam, detector tilt, sample rotation, FOD, magnification, 2 × beam.
+            reads.Motion = new MotionState(25, 5, 420, 60, 15, 800, 0, 0, 0, 0, 0, 0, 3, 90, 200, 4, 0, 0);
+            reads.RaySource = new RaySourceState(true, 90, 9);
+            container.RegisterInstance(state);
+            var editor = container.Resolve<CncEditorViewModel>();
+
+            editor.InsertSavePositionCommand.Execute();
+            var position = editor.SelectedNode!;
+            Assert.Equal((25.0, 5.0, 60.0, 420.0, 3.0, 90.0, 15.0, 200.0, 800.0),
+                (position.StageX, position.StageY, position.SourceZ, position.DetectorZ, position.DetectorSwing,
+                 position.StageRotation, position.FixtureRotation, position.FOD, position.FDD));
+            editor.InsertSaveNodeWithImageCommand.Execute();
+            var withImage = (SaveNodeWithImageNode)editor.SelectedNode!.Model;
+            Assert.Equal((25.0, 90.0), (withImage.MotionState.StageX, withImage.RaySourceState.Voltage));
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace BrameVan.ViewModels.Cnc
     public class CncEditorViewModel : BindableBase
     {
         private readonly ICncProgramService _cncProgramService;
+        private readonly IAppStateService _appStateService;
         private readonly IEventAggregator _eventAggregator;
         private readonly ILoggerService _logger;
         private readonly ICncExecutionService _cncExecutionService;
@@ -60,7 +61,7 @@ namespace BrameVan.ViewModels.Cnc
             BrameVan.Services.IPipelinePersistenceService pipelinePersistenceService)
         {
             _cncProgramService = cncProgramService ?? throw new ArgumentNullException(nameof(cncProgramService));
-            ArgumentNullException.ThrowIfNull(appStateService);
+            _appStateService = appStateService ?? throw new ArgumentNullException(nameof(appStateService));
             _eventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eventAggregator));
             _logger = (logger ?? throw new ArgumentNullException(nameof(logger))).ForModule<CncEditorViewModel>();
             _cncExecutionService = cncExecutionService ?? throw new ArgumentNullException(nameof(cncExecutionService));
@@ -364,7 +365,7 @@ namespace BrameVan.ViewModels.Cnc
 
             try
             {
-                var node = _cncProgramService.CreateNode(nodeType);
+                var node = WithMachineState(_cncProgramService.CreateNode(nodeType));
                 var insertAfterIndex = ResolveInsertAfterIndex(nodeType);
                 // The service returns a new program instance, so the field must be reassigned.
                 // Nodes are treated as immutable records.
@@ -381,6 +382,17 @@ namespace BrameVan.ViewModels.Cnc
                 _logger.Warn("Node insertion blocked: {Message}", ex.Message);
             }
         }
+
+        /// <summary>
+        /// 保存类节点记录机器的当前状态 | Save nodes capture the machine's current state
+        /// </summary>
+        private CncNode WithMachineState(CncNode node) => node switch
+        {
+            SaveNodeWithImageNode n => n with { MotionState = _appStateService.MotionState, RaySourceState = _appStateService.RaySourceState, DetectorState = _appStateService.DetectorState },
+            SaveNodeNode n => n with { MotionState = _appStateService.MotionState, RaySourceState = _appStateService.RaySourceState, DetectorState = _appStateService.DetectorState },
+            SavePositionNode n => n with { MotionState = _appStateService.MotionState },
+            _ => node
+        };
 
         private void ExecuteDeleteNode()
         {
