@@ -1017,10 +1017,27 @@ namespace BrameVan.ViewModels
             _logger.Info("Black background detection triggered.");
         }
 
+        /// <summary>
+        /// The current viewport image is converted to 8-bit gray and shown as a manual image.
+        /// </summary>
         private void ExecuteGrayscale()
         {
             if (!CheckImageLoaded()) return;
             _logger.Info("Grayscale conversion triggered.");
+            try
+            {
+                var viewportVm = _containerProvider.Resolve<ViewportPanelViewModel>();
+                if (viewportVm?.ImageSource is not BitmapSource src) return;
+
+                using var grayImage = BitmapSourceToImage(src);
+                _mainViewportService.SetManualImage(ImageToBitmapSource(grayImage), "Grayscale");
+                _logger.Info("Grayscale conversion completed.");
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Grayscale conversion failed.");
+                HexMessageBox.Show($"Grayscale conversion failed: {ex.Message}", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
@@ -1229,6 +1246,7 @@ namespace BrameVan.ViewModels
             Application.Current?.Dispatcher?.BeginInvoke(() =>
             {
                 RaisePropertyChanged(nameof(IsMainViewportRealtimeEnabled));
+                RaisePropertyChanged(nameof(IsMeasurementToolsEnabled));
                 RaisePropertyChanged(nameof(IsUsingLiveDetectorSource));
             });
         }

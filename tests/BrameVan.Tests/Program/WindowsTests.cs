@@ -1,3 +1,5 @@
+using System.Globalization;
+using BrameVan.Common.Localization.ViewModels;
 using BrameVan.Common.Logging;
 using BrameVan.Services.Cnc;
 using BrameVan.Services.Matrix;
@@ -38,6 +40,27 @@ namespace BrameVan.Tests.Program
             Assert.Equal((2, 3, 5.0), (reopened.Rows, reopened.Columns, reopened.ColumnSpacing));
             Assert.False(reopened.Cells[4].IsEnabled);
             Assert.True(reopened.Cells[3].IsEnabled);
+        }
+
+        [Fact]
+        public void LanguageSwitcher_Apply_SwitchesTheResourceTexts()
+        {
+            var (ui, defaultUi) = (CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentUICulture);
+            try
+            {
+                var switcher = new LanguageSwitcherViewModel();
+                switcher.SelectedLanguage = switcher.Languages.Single(c => c.Name == "en-US");
+                switcher.ApplyCommand.Execute();
+                Assert.Equal("Chessboard calibration", BrameVan.Common.Resources.Resources.ChessboardToolTitle);
+
+                switcher.SelectedLanguage = switcher.Languages.Single(c => c.Name == "zh-CN");
+                switcher.ApplyCommand.Execute();
+                Assert.Equal("相机标定工具", BrameVan.Common.Resources.Resources.CalibrationToolTitle);
+            }
+            finally
+            {
+                (CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentUICulture) = (ui, defaultUi);
+            }
         }
 
         [Fact]

@@ -240,18 +240,24 @@ public sealed class MainViewportService : IMainViewportService
 
         lock (_syncRoot)
         {
+            // Also a node's cached result ("CNC node: "), shown when the node is selected.
+            var isCncResult = filePath?.StartsWith(CncResultSource, StringComparison.OrdinalIgnoreCase) ?? false;
             // Reject manual image loads while CNC is running; the run's own results are shown
-            if (_isCncRunning && !(filePath?.StartsWith(CncResultSource, StringComparison.Ordinal) ?? false))
+            if (_isCncRunning && !isCncResult)
             {
                 _logger.Warn("CNC 正在运行，忽略 SetManualImage 调用");
                 return;
             }
 
-            _latestManualImage = image;
-            _latestManualInfo = "手动加载图像  " + fileName;
+            // A run's result is only shown; the manual image the next run starts from stays.
+            if (!isCncResult)
+            {
+                _latestManualImage = image;
+                _latestManualInfo = "手动加载图像  " + fileName;
+            }
             _currentSourceMode = MainViewportSourceMode.ManualImage;
-            _currentDisplayImage = _latestManualImage;
-            _currentDisplayInfo = _latestManualInfo;
+            _currentDisplayImage = image;
+            _currentDisplayInfo = isCncResult ? fileName : _latestManualInfo;
         }
 
         _logger.Info("[图像链路] MainViewportService.SetManualImage：已更新图像 {FileName}，触发 StateChanged", fileName);
