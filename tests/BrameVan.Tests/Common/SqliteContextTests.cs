@@ -48,6 +48,29 @@ namespace BrameVan.Tests.Common
             Assert.Equal(4.5, Assert.Single(list!).weight);
         }
 
+        public enum PartKind { Plain, Bga }
+
+        public class TypedPart
+        {
+            public PartKind kind { get; set; }
+            public PartKind? label { get; set; }
+            public Guid code { get; set; }
+        }
+
+        [Fact]
+        public void QueryList_MapsEnumAndGuidColumns()
+        {
+            using var db = NewContextWithParts(0);
+            var code = Guid.NewGuid();
+            Assert.True(db.ExecuteNonQuery("CREATE TABLE typed(kind INTEGER, label TEXT, code TEXT)").IsSuccess);
+            Assert.True(db.ExecuteNonQuery("INSERT INTO typed VALUES(1, 'Bga', @code)", new() { ["code"] = code }).IsSuccess);
+
+            var (result, list) = db.QueryList<TypedPart>("SELECT * FROM typed");
+            Assert.True(result.IsSuccess, result.Message);
+            var part = Assert.Single(list!);
+            Assert.Equal((PartKind.Bga, PartKind.Bga, code), (part.kind, part.label!.Value, part.code));
+        }
+
         [Fact]
         public void FailedStatement_ReturnsFailureWithException()
         {

@@ -299,10 +299,9 @@ namespace BrameVan.Common.Database.Implementations
                 // 添加列
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    // Column types come from the first result row's storage class, as
-                    // Microsoft.Data.Sqlite reports it. A later row holding a different type can
-                    // fail on assignment into the DataTable.
-                    dataTable.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                    // SQLite types each value, not each column: a later row may hold another
+                    // storage class than the first, so the cells keep each value as read.
+                    dataTable.Columns.Add(reader.GetName(i), typeof(object));
                 }
 
                 // 添加行
@@ -340,7 +339,7 @@ namespace BrameVan.Common.Database.Implementations
                 // 添加列
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    dataTable.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                    dataTable.Columns.Add(reader.GetName(i), typeof(object));
                 }
 
                 // 添加行
@@ -604,9 +603,13 @@ namespace BrameVan.Common.Database.Implementations
                     if (dt.Columns.Contains(prop.Name) && row[prop.Name] != DBNull.Value)
                     {
                         // The Nullable wrapper is stripped because Convert.ChangeType cannot
-                        // target Nullable<T> directly. Values with no IConvertible path, such as
-                        // enum properties, throw, and the whole list query then reports failure.
-                        var value = Convert.ChangeType(row[prop.Name], Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
+                        // target Nullable<T> directly. Enums (stored as name or number) and Guids
+                        // (stored as text) have no IConvertible path and are converted here.
+                        var type = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
+                        var cell = row[prop.Name];
+                        var value = type.IsEnum ? (cell is string name ? Enum.Parse(type, name) : Enum.ToObject(type, cell))
+                            : type == typeof(Guid) ? Guid.Parse(cell.ToString())
+                            : Convert.ChangeType(cell, type);
                         prop.SetValue(entity, value);
                     }
                 }
