@@ -77,17 +77,19 @@ namespace BrameVan.Hardware.Detector.Abstractions
         public async Task<DetectorResult> InitializeAsync(CancellationToken cancellationToken = default)
         {
             // Initialization is accepted from Uninitialized and, as the transition table allows,
-            // from Error.
-            if (Status != DetectorStatus.Uninitialized && Status != DetectorStatus.Error)
+            // from Error. Initializing is set under the same lock as the check, before the
+            // subclass runs, so a concurrent caller sees a busy detector and its check fails.
+            lock (_statusLock)
             {
-                return DetectorResult.Failure("探测器已初始化 | Detector already initialized");
+                if (Status != DetectorStatus.Uninitialized && Status != DetectorStatus.Error)
+                {
+                    return DetectorResult.Failure("探测器已初始化 | Detector already initialized");
+                }
+                UpdateStatus(DetectorStatus.Initializing);
             }
 
             try
             {
-                // Initializing is set before the subclass runs, so other callers see a busy
-                // detector and their state checks fail.
-                UpdateStatus(DetectorStatus.Initializing);
                 var result = await InitializeInternalAsync(cancellationToken);
                 
                 if (result.IsSuccess)
@@ -120,16 +122,20 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> StartAcquisitionAsync(CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
+                // Acquiring is kept after a successful start; only StopAcquisitionAsync brings the
+                // status back to Ready.
+                UpdateStatus(DetectorStatus.Acquiring);
             }
 
             try
             {
-                // Acquiring is kept after a successful start; only StopAcquisitionAsync brings the
-                // status back to Ready.
-                UpdateStatus(DetectorStatus.Acquiring);
                 var result = await StartAcquisitionInternalAsync(cancellationToken);
                 
                 if (!result.IsSuccess)
@@ -212,16 +218,20 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> AcquireSingleFrameAsync(CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
+                // Ready is restored after the internal call whatever its result, so a failed
+                // single frame does not block the next command.
+                UpdateStatus(DetectorStatus.Acquiring);
             }
 
             try
             {
-                // Ready is restored after the internal call whatever its result, so a failed
-                // single frame does not block the next command.
-                UpdateStatus(DetectorStatus.Acquiring);
                 var result = await AcquireSingleFrameInternalAsync(cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
@@ -255,23 +265,27 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> DarkCorrectionAsync(int frameCount, CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
-            }
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
 
-            // The frame count is checked after the status, so a detector in the wrong state
-            // reports that first; zero or a negative count is refused without a status change.
-            if (frameCount <= 0)
-            {
-                return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                // The frame count is checked after the status, so a detector in the wrong state
+                // reports that first; zero or a negative count is refused without a status change.
+                if (frameCount <= 0)
+                {
+                    return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                }
+                // Correcting blocks acquisition and other corrections for the whole correction,
+                // because they all require Ready.
+                UpdateStatus(DetectorStatus.Correcting);
             }
 
             try
             {
-                // Correcting blocks acquisition and other corrections for the whole correction,
-                // because they all require Ready.
-                UpdateStatus(DetectorStatus.Correcting);
                 var result = await DarkCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
@@ -307,19 +321,23 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> GainCorrectionAsync(int frameCount, CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
-            }
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
 
-            if (frameCount <= 0)
-            {
-                return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                if (frameCount <= 0)
+                {
+                    return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                }
+                UpdateStatus(DetectorStatus.Correcting);
             }
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
                 var result = await GainCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
@@ -355,19 +373,23 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> AutoCorrectionAsync(int frameCount, CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
-            }
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
 
-            if (frameCount <= 0)
-            {
-                return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                if (frameCount <= 0)
+                {
+                    return DetectorResult.Failure("帧数必须大于 0 | Frame count must be greater than 0");
+                }
+                UpdateStatus(DetectorStatus.Correcting);
             }
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
                 var result = await AutoCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
                 
@@ -406,14 +428,18 @@ namespace BrameVan.Hardware.Detector.Abstractions
         /// <returns>操作结果</returns>
         public async Task<DetectorResult> BadPixelCorrectionAsync(CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Ready)
+            // 检查与状态切换同在锁内，并发调用只有一个通过 | Check and change under one lock: one concurrent call passes
+            lock (_statusLock)
             {
-                return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                if (Status != DetectorStatus.Ready)
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
+                UpdateStatus(DetectorStatus.Correcting);
             }
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
                 // There is no frame count here, so only the status is checked before the
                 // correction runs.
                 var result = await BadPixelCorrectionInternalAsync(cancellationToken);

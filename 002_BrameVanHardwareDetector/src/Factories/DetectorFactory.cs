@@ -58,11 +58,12 @@ namespace BrameVan.Hardware.Detector.Factories
                 _logger?.Info($"开始创建探测器，类型：{config.Type} | Starting to create detector, type: {config.Type}");
 
                 // The type decides which exception is thrown, and the catch blocks turn that into
-                // a code: Hamamatsu gives NotImplementedException (-2), and any type not listed,
-                // IRay included, gives NotSupportedException (-3).
+                // a code: Hamamatsu gives NotImplementedException (-2), and any type not listed
+                // gives NotSupportedException (-3).
                 IAreaDetector detector = config.Type switch
                 {
                     DetectorType.Varex => CreateVarexDetector(config),
+                    DetectorType.IRay => new IRayDetector(config as IRayDetectorConfig, _eventAggregator),
                     DetectorType.Hamamatsu => throw new NotImplementedException("Hamamatsu 探测器尚未实现 | Hamamatsu detector not implemented yet"),
                     _ => throw new NotSupportedException($"不支持的探测器类型：{config.Type} | Unsupported detector type: {config.Type}")
                 };

@@ -136,9 +136,11 @@ namespace BrameVan.Hardware.Detector.Implementations
 
                     // 分配图像缓冲区
                     int bufferSize = (int)(verPixels * horPixels) * sizeof(ushort);
-                    // These buffers are not freed on the failure returns below. Dispose frees any
-                    // that are non-zero, which makes repeated initialisation without Dispose
-                    // allocate again.
+                    // These buffers are not freed on the failure returns below; Dispose frees any
+                    // that are non-zero, and a retried initialisation frees them here first
+                    // (FreeHGlobal ignores IntPtr.Zero).
+                    Marshal.FreeHGlobal(_pAcqBuffer); Marshal.FreeHGlobal(_pOffsetBuffer);
+                    Marshal.FreeHGlobal(_pGainBuffer); Marshal.FreeHGlobal(_pCorrList);
                     _pAcqBuffer = Marshal.AllocHGlobal(bufferSize);
                     _pOffsetBuffer = Marshal.AllocHGlobal(bufferSize);
                     // The gain buffer is four times the size of the others: pixels × 8 bytes
@@ -160,6 +162,8 @@ namespace BrameVan.Hardware.Detector.Implementations
                     }
 
                     // 创建事件句柄
+                    // 重试初始化时先关闭上次的事件句柄 | A retried initialisation closes the previous handles first
+                    if (_hevEndFrame != IntPtr.Zero) { XISLApi.CloseHandle(_hevEndFrame); XISLApi.CloseHandle(_hevEndAcq); }
                     _hevEndFrame = XISLApi.CreateEvent(IntPtr.Zero, false, false, null);
                     _hevEndAcq = XISLApi.CreateEvent(IntPtr.Zero, false, false, null);
 

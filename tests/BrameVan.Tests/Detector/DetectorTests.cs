@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using BrameVan.Hardware.Detector.Abstractions;
 using BrameVan.Hardware.Detector.Abstractions.Enums;
 using BrameVan.Hardware.Detector.Abstractions.Events;
+using BrameVan.Hardware.Detector.Config;
+using BrameVan.Hardware.Detector.Factories;
 using BrameVan.Hardware.Detector.Module;
 using BrameVan.Hardware.Detector.Services;
 using BrameVan.Hardware.Detector.ViewModels;
@@ -37,6 +39,22 @@ namespace BrameVan.Tests.Detector
             var info = rig.Service.GetInfo();
             Assert.Equal((64u, 48u), (info.MaxWidth, info.MaxHeight));
             Assert.False((await rig.Service.InitializeAsync()).IsSuccess);
+        }
+
+        [Fact]
+        public async Task Factory_CreatesEachSupportedType_AndADetectorLeftInErrorInitializesAgain()
+        {
+            var container = TestSupport.CommonContainer(out _);
+            new DetectorModule().RegisterTypes(container);
+            var factory = container.Resolve<IDetectorFactory>();
+            Assert.All(factory.GetSupportedTypes(), type => Assert.Equal(type, factory.CreateDetector(
+                type == DetectorType.IRay ? new IRayDetectorConfig { Type = type } : new VarexDetectorConfig { Type = type }).Data.Type));
+
+            var detector = factory.CreateDetector(ConfigLoader.LoadConfiguration().Data).Data;
+            Assert.False((await detector.InitializeAsync(new CancellationToken(canceled: true))).IsSuccess);
+            Assert.Equal(DetectorStatus.Error, detector.Status);
+            Assert.True((await detector.InitializeAsync()).IsSuccess);
+            Assert.Equal(DetectorStatus.Ready, detector.Status);
         }
 
         [Fact]
