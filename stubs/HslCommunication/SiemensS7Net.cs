@@ -1,7 +1,8 @@
 // Stand-in for HslCommunication.Profinet.Siemens.SiemensS7Net (the library is not served here).
 // No socket is opened: each client talks to an in-memory S7 device, one per IP address and port,
-// whose M, I, Q and DB areas hold what was written, big-endian as on an S7 CPU; memory never
-// written reads as zero. Calls before ConnectServer or after ConnectClose fail.
+// whose M, I, Q and DB areas hold what was written, big-endian as on an S7 CPU, strings as S7
+// STRING (two length bytes, then the characters); memory never written reads as zero. Calls
+// before ConnectServer or after ConnectClose fail.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Text;
@@ -81,8 +82,13 @@ namespace HslCommunication.Profinet.Siemens
         public OperateResult<uint> ReadUInt32(string address) => Convert(Read(address, 4), b => BinaryPrimitives.ReadUInt32BigEndian(b));
         public OperateResult<float> ReadFloat(string address) => Convert(Read(address, 4), b => BinaryPrimitives.ReadSingleBigEndian(b));
         public OperateResult<double> ReadDouble(string address) => Convert(Read(address, 8), b => BinaryPrimitives.ReadDoubleBigEndian(b));
-        public OperateResult<string> ReadString(string address, ushort length)
-            => Convert(Read(address, length), b => Encoding.ASCII.GetString(b).TrimEnd('\0'));
+        /// <summary>An S7 STRING: its maximum length, its current length, then the characters.</summary>
+        public OperateResult<string> ReadString(string address)
+        {
+            var header = Read(address, 2);
+            if (!header.IsSuccess) return new OperateResult<string>(header.ErrorCode, header.Message);
+            return Convert(Read(address, (ushort)(2 + header.Content[1])), b => Encoding.ASCII.GetString(b, 2, b.Length - 2));
+        }
 
         public OperateResult Write(string address, byte value) => Write(address, new[] { value });
         public OperateResult Write(string address, short value) => Write(address, Bytes(2, b => BinaryPrimitives.WriteInt16BigEndian(b, value)));
@@ -91,7 +97,7 @@ namespace HslCommunication.Profinet.Siemens
         public OperateResult Write(string address, uint value) => Write(address, Bytes(4, b => BinaryPrimitives.WriteUInt32BigEndian(b, value)));
         public OperateResult Write(string address, float value) => Write(address, Bytes(4, b => BinaryPrimitives.WriteSingleBigEndian(b, value)));
         public OperateResult Write(string address, double value) => Write(address, Bytes(8, b => BinaryPrimitives.WriteDoubleBigEndian(b, value)));
-        public OperateResult Write(string address, string value) => Write(address, Encoding.ASCII.GetBytes(value));
+        public OperateResult Write(string address, string value) => Write(address, [254, (byte)value.Length, .. Encoding.ASCII.GetBytes(value)]);
 
         private static byte[] Bytes(int size, Action<byte[]> fill)
         {

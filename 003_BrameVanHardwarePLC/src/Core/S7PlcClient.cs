@@ -237,9 +237,9 @@ namespace BrameVan.Hardware.Plc.Core
                     }
                     else if (typeof(T) == typeof(string))
                     {
-                        // Strings are always read with a fixed length argument of 10, whatever the
-                        // address holds.
-                        var stringResult = _siemensTcpNet!.ReadString(address, 10);
+                        // Strings are read as the S7 STRING that WriteAsync writes, whose length
+                        // comes from its header, so the whole text written is read back.
+                        var stringResult = _siemensTcpNet!.ReadString(address);
                         readResult = stringResult;
                         value = stringResult.Content;
                     }

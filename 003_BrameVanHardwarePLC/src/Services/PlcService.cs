@@ -104,10 +104,6 @@ namespace BrameVan.Hardware.Plc.Services
             }
         }
 
-        /// <summary>
-        /// 开始连接监控
-        /// Start connection monitoring
-        /// </summary>
         // 消息框单独成方法：连接成功的路径不加载 WPF | Kept apart so the success path never loads WPF
         private static void ShowInitializationError(string message)
         {
@@ -118,6 +114,10 @@ namespace BrameVan.Hardware.Plc.Services
                 MessageBoxImage.Error);
         }
 
+        /// <summary>
+        /// 开始连接监控
+        /// Start connection monitoring
+        /// </summary>
         private void StartConnectionMonitoring()
         {
 
@@ -185,6 +185,11 @@ namespace BrameVan.Hardware.Plc.Services
                             _ = TryReconnectAsync();
                         }
                     }
+                }
+                else if (!isCurrentlyConnected && (_config?.bReConnect ?? false))
+                {
+                    // 重连失败后，之后每次检查再试一次 | After a failed reconnect, each later check tries again
+                    _ = TryReconnectAsync();
                 }
             }
             catch (Exception ex)

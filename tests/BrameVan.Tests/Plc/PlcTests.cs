@@ -42,6 +42,23 @@ namespace BrameVan.Tests.Plc
         }
 
         [Fact]
+        public async Task Monitor_RetriesAReconnectThatFailed_UntilTheLinkIsBack()
+        {
+            var container = PlcContainer();
+            var client = container.Resolve<IPlcClient>();
+            var config = new PlcConfig { IpAddress = "127.0.0.1", Port = 5102, bReConnect = true };
+            using var service = new PlcService(client, container.Resolve<BrameVan.Common.Logging.Interfaces.ILoggerService>());
+            Assert.True(await service.InitializeAsync(config));
+
+            config.IpAddress = "";  // the PLC cannot be reached for the first reconnect
+            client.Disconnect();    // the link drops
+            Assert.True(TestSupport.WaitUntil(() => service.StatusText.Contains("Reconnection exception"), 3000), service.StatusText);
+            Assert.False(service.IsConnected);
+            config.IpAddress = "127.0.0.1";
+            Assert.True(TestSupport.WaitUntil(() => client.IsConnected, 7000), service.StatusText);
+        }
+
+        [Fact]
         public async Task Client_TypedWritesReadBack_ForEverySupportedType()
         {
             var client = PlcContainer().Resolve<IPlcClient>();
@@ -62,6 +79,7 @@ namespace BrameVan.Tests.Plc
             await RoundTrip("DB2.DBD14", 1.5f);
             await RoundTrip("DB2.DBD18", Math.PI);
             await RoundTrip("DB2.30", "PART-7");
+            await RoundTrip("DB2.40", "SERIAL-0123456789");
             Assert.Equal(0, await client.ReadAsync<int>("DB3.DBD0"));
         }
 
