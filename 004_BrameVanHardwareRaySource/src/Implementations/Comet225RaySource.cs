@@ -105,6 +105,9 @@ namespace BrameVan.Hardware.RaySource.Implementations
             }
             catch (Exception ex)
             {
+                // 释放本次创建的 CPU 与服务 | Release the Cpu and Service this attempt created
+                _cpu?.Dispose(); _cpu = null;
+                _service?.Dispose(); _service = null;
                 string errorMsg = "初始化失败: " + ex.Message;
                 _eventAggregator?.GetEvent<ErrorOccurredEvent>().Publish(errorMsg);
                 return XRayResult.Error(errorMsg);
@@ -180,11 +183,11 @@ namespace BrameVan.Hardware.RaySource.Implementations
                 }
 
                 await Task.Run(() => DisconnectVariables(), _cts.Token);
-                // The CPU is disposed only while it is still connected. A CPU that has already
-                // dropped its connection is not disposed here.
-                if (_cpu != null && _cpu.IsConnected)
+                // The CPU is disconnected while it is still connected, and disposed either way, so
+                // a CPU that has already dropped its connection is released too.
+                if (_cpu != null)
                 {
-                    _cpu.Disconnect();
+                    if (_cpu.IsConnected) _cpu.Disconnect();
                     _cpu.Dispose();
                 }
                 _service?.Dispose();
@@ -519,9 +522,10 @@ namespace BrameVan.Hardware.RaySource.Implementations
                 };
                 foreach (var v in vars)
                 {
-                    // Each variable is deactivated, then disconnected, then disposed. A failure
-                    // stops the loop, leaving the rest of the variables untouched.
-                    if (v != null) { v.Active = false; v.Disconnect(); v.Dispose(); }
+                    // Each variable is deactivated, then disconnected, then disposed. A failure is
+                    // printed and the loop goes on with the rest of the variables.
+                    try { if (v != null) { v.Active = false; v.Disconnect(); v.Dispose(); } }
+                    catch (Exception ex) { Console.WriteLine($"[断开变量异常] {v.Name}: {ex.Message}"); }
                 }
                 _eventAggregator?.GetEvent<VariablesConnectedEvent>().Publish(false);
             }

@@ -120,7 +120,9 @@ namespace BrameVan.Hardware.RaySource.Services
                     return XRayResult.Error($"配置验证失败: {errorMessage}");
                 }
 
-                // 创建射线源实例
+                // 创建射线源实例；先释放上次（紧急关闭或初始化失败后）留下的实例，在线程池上以免阻塞调用线程的上下文
+                // The instance left by an emergency shutdown or a failed initialisation is disposed first.
+                if (_currentSource != null) await Task.Run(_currentSource.Dispose);
                 _currentSource = _factory.CreateRaySource(sourceType);
                 if (_currentSource == null)
                 {
@@ -217,10 +219,14 @@ namespace BrameVan.Hardware.RaySource.Services
                 // 直接执行关闭操作，不等待操作锁
                 if (_currentSource != null)
                 {
-                    await _currentSource.TurnOffAsync();
+                    XRayResult offResult = await _currentSource.TurnOffAsync();
                     // The off command is given 500 ms to take effect before CloseOffAsync is sent.
                     await Task.Delay(500); // 等待关闭指令生效
-                    await _currentSource.CloseOffAsync();
+                    XRayResult closeResult = await _currentSource.CloseOffAsync();
+                    // 关闭或断开失败时射线可能仍开启：报告失败，不重置状态
+                    // A failed off (of an initialised source) or close may leave the beam on: report it, keep the state.
+                    if (IsInitialized && !offResult.Success || !closeResult.Success)
+                        throw new InvalidOperationException((closeResult.Success ? offResult : closeResult).ErrorMessage);
                 }
 
                 // 直接重置状态，不依赖事件
