@@ -62,6 +62,7 @@ namespace BrameVan.Services
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     rollingInterval: rollingInterval,
                     fileSizeLimitBytes: fileSizeLimitMB * 1024 * 1024,
+                    rollOnFileSizeLimit: true,
                     shared: true,
                     retainedFileCountLimit: retainedFileCountLimit);
 

@@ -452,21 +452,24 @@ namespace BrameVan.ViewModels
                     // between queuing and execution.
                     if (!_disposed) CameraImageSource = bitmap;
                 }, System.Windows.Threading.DispatcherPriority.Normal);
-
-                // Live View 循环：仅在开启时续触发
-                if (_liveViewRunning)
-                {
-                    // Re-triggering from inside the grab handler is what keeps live view going:
-                    // each frame asks for the next one, so the loop stops after the frame in
-                    // flight once _liveViewRunning is cleared. If this trigger throws, the catch
-                    // below logs it and no further frames are requested until live view is started
-                    // again.
-                    _camera.ExecuteSoftwareTrigger();
-                }
             }
             catch (Exception ex)
             {
                 if (!_disposed) _logger.Error(ex, "Failed to process camera image");
+            }
+            finally
+            {
+                // Live View 循环：仅在开启时续触发，转换失败的帧之后也续触发
+                if (_liveViewRunning && !_disposed && Application.Current != null)
+                {
+                    // Re-triggering from inside the grab handler is what keeps live view going:
+                    // each frame, converted or not, asks for the next one, so the loop stops after
+                    // the frame in flight once _liveViewRunning is cleared. If this trigger throws,
+                    // it is logged and no further frames are requested until live view is started
+                    // again.
+                    try { _camera.ExecuteSoftwareTrigger(); }
+                    catch (Exception ex) { _logger.Error(ex, "Failed to process camera image"); }
+                }
             }
         }
 

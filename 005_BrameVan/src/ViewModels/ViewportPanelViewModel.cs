@@ -203,9 +203,11 @@ namespace BrameVan.ViewModels
             // Cancelling publishes None instead of setting the mode directly. This panel's own
             // subscription, and any other subscriber, then handle the switch.
             _eventAggregator.GetEvent<MeasurementToolEvent>().Publish(MeasurementToolMode.None);
-            // This text is assigned after Publish returns and replaces the display info set by the
-            // None handler. Any handler that runs later can overwrite it.
-            ImageInfo = "测量已取消";
+            // The None handler runs on the UI thread, later than this when Publish is called there,
+            // and sets the display info; the text is posted after it, so it is what stays shown.
+            var uiContext = System.Threading.SynchronizationContext.Current;
+            if (uiContext == null) ImageInfo = "测量已取消";
+            else uiContext.Post(_ => ImageInfo = "测量已取消", null);
         }
 
         /// <summary>

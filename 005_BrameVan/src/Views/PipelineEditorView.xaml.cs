@@ -170,9 +170,9 @@ namespace BrameVan.Views
 
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Delete removes the selected node even when focus is on a child control inside the
-            // list.
-            if (e.Key != Key.Delete) return;
+            // Delete removes the selected node, unless focus is in a text box inside the list,
+            // where the key edits the text.
+            if (e.Key != Key.Delete || e.OriginalSource is TextBoxBase) return;
             var hostVm = DataContext as IPipelineEditorHostViewModel;
             if (hostVm?.SelectedNode == null) return;
             hostVm.RemoveOperatorCommand.Execute(hostVm.SelectedNode);

@@ -101,6 +101,7 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
     // 当前状态字段 | Current state fields
     private MotionState _motionState = MotionState.Default;
     private RaySourceState _raySourceState = RaySourceState.Default;
+    private readonly object _raySourceEventLock = new(); // 射线源状态变更与状态更新串行 | status changes and updates in turn
     private DetectorState _detectorState = DetectorState.Default;
     private SystemState _systemState = SystemState.Default;
     private CameraState _cameraState = CameraState.Default;
@@ -659,7 +660,10 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
             Voltage: data.ActualVoltage,
             Power: power);
 
-        UpdateRaySourceState(newRaySourceState);
+        lock (_raySourceEventLock)
+        {
+            UpdateRaySourceState(newRaySourceState);
+        }
     }
 
     private void OnRaySourceStatusChanged(RaySourceStatus status)
@@ -671,16 +675,19 @@ public class AppStateService : BindableBase, IAppStateService, IDisposable
 
         // The beam is on while the source is open or warming up; Closed sets it to false.
         var isOn = status == RaySourceStatus.Opened || status == RaySourceStatus.WarmUp;
-        // Reading the state and then writing it back is not atomic. A status update that lands in
-        // between can be overwritten with an older voltage and power.
-        var current = _raySourceState;
+        // Reading the state and writing it back share a lock with status updates, so an update's
+        // fresh voltage and power are not overwritten with older ones.
+        lock (_raySourceEventLock)
+        {
+            var current = _raySourceState;
 
-        // The update is skipped when IsOn would not change, so repeated identical statuses raise
-        // no events.
-        if (current.IsOn == isOn)
-            return;
+            // The update is skipped when IsOn would not change, so repeated identical statuses
+            // raise no events.
+            if (current.IsOn == isOn)
+                return;
 
-        UpdateRaySourceState(new RaySourceState(isOn, current.Voltage, current.Power));
+            UpdateRaySourceState(new RaySourceState(isOn, current.Voltage, current.Power));
+        }
 
         _logger.Info("射线源状态变更：{Status} → IsOn={IsOn} | RaySource status changed: {Status} → IsOn={IsOn}",
             status, isOn);

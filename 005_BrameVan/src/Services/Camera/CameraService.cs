@@ -179,14 +179,19 @@ namespace BrameVan.Services.Camera
                 {
                     FrameArrived?.Invoke(this, bitmap);
                 });
-
-                // LIVE 持续采集
-                if (_liveViewRunning)
-                    _controller.ExecuteSoftwareTrigger();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "处理相机图像帧时出错");
+            }
+            finally
+            {
+                // LIVE 持续采集：处理失败的帧之后也续触发 | Live view goes on after a frame that failed
+                if (_liveViewRunning)
+                {
+                    try { _controller.ExecuteSoftwareTrigger(); }
+                    catch (Exception ex) { _logger.Error(ex, "处理相机图像帧时出错"); }
+                }
             }
         }
 

@@ -168,14 +168,20 @@ public sealed class MainViewportService : IMainViewportService
     }
 
     /// <summary>
-    /// The display is reapplied even when the mode does not change. This mode switch is not blocked
-    /// while CNC is running.
+    /// The display is reapplied even when the mode does not change. While CNC is running, the
+    /// switch to the manual image is refused, as manual loads are.
     /// </summary>
     public void SetSourceMode(MainViewportSourceMode sourceMode)
     {
         var changed = false;
         lock (_syncRoot)
         {
+            if (_isCncRunning && sourceMode == MainViewportSourceMode.ManualImage)
+            {
+                _logger.Warn("CNC 正在运行，忽略 SetSourceMode(ManualImage) 调用");
+                return;
+            }
+
             changed = _currentSourceMode != sourceMode;
             _currentSourceMode = sourceMode;
 

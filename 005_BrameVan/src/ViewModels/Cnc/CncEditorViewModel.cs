@@ -130,10 +130,12 @@ namespace BrameVan.ViewModels.Cnc
             SaveProgramCommand = new DelegateCommand(
                 async () => await ExecuteSaveProgramAsync());
 
+            // 运行中不替换正在执行的程序 | The running program is not replaced mid-run
             LoadProgramCommand = new DelegateCommand(
-                async () => await ExecuteLoadProgramAsync());
+                async () => await ExecuteLoadProgramAsync(),
+                () => !IsRunning);
 
-            NewProgramCommand = new DelegateCommand(ExecuteNewProgram);
+            NewProgramCommand = new DelegateCommand(ExecuteNewProgram, () => !IsRunning);
             
             ExportCsvCommand = new DelegateCommand(ExecuteExportCsv);
 
@@ -831,6 +833,8 @@ namespace BrameVan.ViewModels.Cnc
             MoveNodeDownCommand.RaiseCanExecuteChanged();
             RunCncCommand.RaiseCanExecuteChanged();
             StopCncCommand.RaiseCanExecuteChanged();
+            LoadProgramCommand.RaiseCanExecuteChanged();
+            NewProgramCommand.RaiseCanExecuteChanged();
         }
 
         private void OnProgramEdited()
