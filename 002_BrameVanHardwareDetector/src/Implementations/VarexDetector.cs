@@ -137,10 +137,14 @@ namespace BrameVan.Hardware.Detector.Implementations
                     // 分配图像缓冲区
                     int bufferSize = (int)(verPixels * horPixels) * sizeof(ushort);
                     // These buffers are not freed on the failure returns below; Dispose frees any
-                    // that are non-zero, and a retried initialisation frees them here first
-                    // (FreeHGlobal ignores IntPtr.Zero).
-                    Marshal.FreeHGlobal(_pAcqBuffer); Marshal.FreeHGlobal(_pOffsetBuffer);
-                    Marshal.FreeHGlobal(_pGainBuffer); Marshal.FreeHGlobal(_pCorrList);
+                    // that are non-zero, and an initialisation retried after a failed one frees them
+                    // here first, unless an acquisition may still write into them (FreeHGlobal
+                    // ignores IntPtr.Zero).
+                    if (!_isAcquiring)
+                    {
+                        Marshal.FreeHGlobal(_pAcqBuffer); Marshal.FreeHGlobal(_pOffsetBuffer);
+                        Marshal.FreeHGlobal(_pGainBuffer); Marshal.FreeHGlobal(_pCorrList);
+                    }
                     _pAcqBuffer = Marshal.AllocHGlobal(bufferSize);
                     _pOffsetBuffer = Marshal.AllocHGlobal(bufferSize);
                     // The gain buffer is four times the size of the others: pixels × 8 bytes

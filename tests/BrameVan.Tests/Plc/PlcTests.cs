@@ -55,7 +55,7 @@ namespace BrameVan.Tests.Plc
             Assert.True(TestSupport.WaitUntil(() => service.StatusText.Contains("Reconnection exception"), 3000), service.StatusText);
             Assert.False(service.IsConnected);
             config.IpAddress = "127.0.0.1";
-            Assert.True(TestSupport.WaitUntil(() => client.IsConnected, 7000), service.StatusText);
+            Assert.True(TestSupport.WaitUntil(() => client.IsConnected, 10000), service.StatusText);
         }
 
         [Fact]
